@@ -286,6 +286,10 @@ public sealed class AppSettings : IProfile
     public string? FxCheckedOn { get; set; }
     // As ladders vêm para a frente quando o rato passa.
     public bool FrontOnHover { get; set; }
+    /// <summary>Fechar a principal fecha também as janelas abertas a partir das opções.</summary>
+    public bool CloseTreeWithMain { get; set; } = true;
+    /// <summary>Janelas a abrir a partir das opções (papel e id).</summary>
+    public List<CyraVan.App.Tree.WindowSettings_> Windows { get; set; } = new();
     public int TreeFontSize { get; set; } = 13;
     public string RowDensity { get; set; } = "normal";            // compact | normal | comfortable
 

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -165,7 +166,7 @@ public static class UiWatchdog
             var now = DateTime.UtcNow;
             var gap = (now - _last).TotalMilliseconds;
             _last = now;
-            if (gap > 400) CyraVan.App.Log.Info("UI-STALL", $"interface parada {gap:0} ms{(Stage.Length > 0 ? " — " + Stage : "")}");
+            if (gap > 400) Log.Info("UI-STALL", $"interface parada {gap:0} ms{(Stage.Length > 0 ? " — " + Stage : "")}");
         }).Start();
     }
 }

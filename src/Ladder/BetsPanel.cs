@@ -3,6 +3,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using CyraVan.App.Provider.Mm;
+using CyraVan.App.Text;
 using System;
 using System.Linq;
 
@@ -54,7 +55,7 @@ public sealed class BetsPanel : PaintedPart
         {
             // An empty list resets the scroll, so the next bets start at the top.
             _scroll = 0;
-            DrawIn(ctx, Text.Loc.I.Pick("Sem apostas", "Sin apuestas", "No bets", "Nema opklada"), face, size, whole,
+            DrawIn(ctx, Loc.I.Pick("Sem apostas", "Sin apuestas", "No bets", "Nema opklada"), face, size, whole,
                 LadderText.Blend(c.PanelBg, c.TitleText, 0.45), 0);
             return;
         }

@@ -1,8 +1,7 @@
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
-using CyraVan.App.Provider.Bf;
-using CyraVan.App.Provider.Bs;
+using CyraVan.App.Text;
 using System;
 using System.Linq;
 
@@ -66,7 +65,7 @@ public sealed class GraphStrip : PaintedPart
             // measured and set 3px left of the previous one.
             for (var i = Spans.Length - 1; i >= 0; i--)
             {
-                var label = Spans[i].Label == "*" ? Text.Loc.I.Pick("Tudo", "Todo", "All", "Sve") : Spans[i].Label;
+                var label = Spans[i].Label == "*" ? Loc.I.Pick("Tudo", "Todo", "All", "Sve") : Spans[i].Label;
                 var pw = Measure(label, sub, 9) + 12;
                 px -= pw;
                 var hr = Hit("span:" + i.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -95,7 +94,7 @@ public sealed class GraphStrip : PaintedPart
         // A line needs at least two points, and a plot under 10px tall is too small to read.
         if (pts.Count < 2 || plot.Height < 10)
         {
-            DrawIn(ctx, Text.Loc.I.Pick("Ainda sem negociação", "Aún sin negociación", "No trades yet", "Još nema trgovine"), sub, 11, plot, c.GraphText, 0);
+            DrawIn(ctx, Loc.I.Pick("Ainda sem negociação", "Aún sin negociación", "No trades yet", "Još nema trgovine"), sub, 11, plot, c.GraphText, 0);
             return;
         }
         var t0 = from; var t1 = DateTime.UtcNow;

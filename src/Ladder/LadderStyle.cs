@@ -215,7 +215,7 @@ namespace CyraVan.App.Ladder
             };
             // Applied before the overrides, so an override still wins.
             if (Brand.IsObvidex)
-                c.ObvidexFrame();
+                c.ArbplayFrame();
             foreach (var (name, hex) in Overrides)
                 c.Set(name, hex);
             return c;

@@ -128,7 +128,7 @@ public abstract class PaintedPart : Control
     }
 
     /// <summary>Two-stroke X for close buttons and the clear-stake tile.</summary>
-    protected static void Cross(DrawingContext ctx, Rect r, Color color, double stroke)
+    protected static void Cross(DrawingContext ctx, Rect r, Color color, double stroke = 1.5)
     {
         var pen = new Pen(new SolidColorBrush(color), stroke, null, PenLineCap.Round);
         ctx.DrawLine(pen, r.TopLeft, r.BottomRight);

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Media;
-using CyraVan.App.Provider.Bf;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -29,6 +29,21 @@ public partial class LoginWindow : Window
 
     public LoginWindow() : this(new AppSettings()) { }
 
+    public LoginWindow(AppSettings settings)
+    {
+        _settings = settings;
+        InitializeComponent();
+        BuildLanguageSelector();
+        RememberBox.IsChecked = _settings.RememberMe;
+        // Só se preenche o nome guardado com "lembrar-me" ligado.
+        if (_settings.RememberMe) UsernameBox.Text = _settings.RememberedUsername;
+        Loc.I.PropertyChanged += OnLanguageChanged;
+        App.SettingsApplied += ApplyTextScale;
+        Opened += Window_Opened;
+        Closed += Window_Closed;
+        KeyDown += OnKeyDown;
+    }
+
     /// <summary>Escala o texto de "login" (TypeZoneSetting, por defeito 100%).</summary>
     private void ApplyTextScale()
     {

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         // This can fire before the named icon is bound.
         if (change.Property == WindowStateProperty && MaximiseIcon != null)
         {
-            MaximiseIcon.Data = WindowState == WindowState.Maximized ? Theme.WcIcons.Restore : Theme.WcIcons.Maximize;
+            MaximiseIcon.Data = WindowState == WindowState.Maximized ? CyraVan.App.Theme.WcIcons.Restore : CyraVan.App.Theme.WcIcons.Maximize;
         }
     }
     private void Close_Click(object? sender, RoutedEventArgs e) => Close();
@@ -156,7 +156,8 @@ public partial class MainWindow : Window
             }
         }
         LadderWindow.CloseAll();
-        SignedOut?.Invoke();
+        // Closing raises SignedOut (Closed handler), which brings the login back.
+        Close();
     }
 
     // ---------- CATÁLOGO AO VIVO ----------
@@ -166,7 +167,7 @@ public partial class MainWindow : Window
     private void Latency_Tick(object? sender, EventArgs e) => RenderLatency();
 
     private IBrush? RowBrush(string k, ref RowInline a) =>
-        TryFindResource(k, ActualThemeVariant, out var r) ? r as IBrush : null;
+        this.TryFindResource(k, ActualThemeVariant, out var r) ? r as IBrush : null;
 
     private void AddRow(string label, double? v, bool heavy, ref RowInline a)
     {
@@ -175,5 +176,5 @@ public partial class MainWindow : Window
         a.runs.Add(new Avalonia.Controls.Documents.Run(Latency.Ms(v)) { Foreground = RowBrush(Latency.GradeBrushKey(Latency.Grade(v, heavy)), ref a) });
     }
 
-    private IBrush? Brush(string key) => TryFindResource(key, ActualThemeVariant, out var r) ? r as IBrush : null;
+    private IBrush? Brush(string key) => this.TryFindResource(key, ActualThemeVariant, out var r) ? r as IBrush : null;
 }

@@ -18,64 +18,13 @@ namespace CyraVan.App.Main;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        App.SettingsApplied += ApplyScale;
-        App.SettingsApplied += RenderHeader;
-
-        var catalog = ICatalog.Resolve<ICatalog>();
-        ILadderSource ladders = new VelvavoLadderSource(catalog);
-
-        async Task<IReadOnlyList<(string Id, string Name)>> LoadMarketsAsync(string id)
-        {
-            var ev = await catalog.LoadEventAsync(id);
-            // An event that fails to load gives an empty market list rather than null.
-            return ev?.Markets.Select(m => (m.Id, m.Name)).ToList()
-                   ?? new List<(string, string)>();
-        }
-
-        // Events without a live score give null.
-        LiveScore? LoadScore(string id) =>
-            catalog.Scores.TryGetValue(id, out var s) ? s : null;
-
-        // Bounds.Width is read before the first layout, so the SizeChanged handler below supplies
-        // the real card width.
-        var navigator = new NavigatorViewModel(catalog, AppLinks.Instance, ladders,
-            (eventId, marketId, eventName, marketName) =>
-                LadderWindow.Open(this, ladders, eventId, marketId, eventName, marketName,
-                    LoadMarketsAsync, LoadScore),
-            pageWidth: Bounds.Width);
-        DataContext = navigator;
-
-        // keep the card rows filling the page when the window is resized
-        CardsView.SizeChanged += (_, e) => navigator.SetCardsWidth(e.NewSize.Width);
-
-        Closed += (_, _) =>
-        {
-            // Cancel the funds loop and stop the latency timer first, so nothing updates this
-            // window while it is being torn down.
-            _fundsCts.Cancel();
-            _latencyTimer.Stop();
-            _latency?.Dispose();
-            LatencyWindow.CloseOpen();
-            Loc.I.PropertyChanged -= OnLanguageChanged;
-            // App.SettingsApplied is static and would keep this closed window alive unless both
-            // handlers are removed.
-            App.SettingsApplied -= ApplyScale;
-            App.SettingsApplied -= RenderHeader;
-            // save the navigator's state before disposing it
-            navigator.SaveState();
-            navigator.Dispose();
-        };
-    }
-
     // Money in the user's currency
 
     public static string FmtMoney(decimal? v)
     {
-        var rate = HeaderRates.I.Rate;
-        var code = HeaderRates.I.Code();
+        var settings = (Application.Current as App)?.Settings ?? new AppSettings();
+        var rate = Currency.Rate(settings);
+        var code = rate is null ? Currency.AccountCurrency : settings.Currency;
         // Null prints "-"; a missing rate leaves the amount unconverted. At rate 2 in an en-US
         // culture, 1234.5 gives "2,469.00" plus a space and the code when one is set.
         return v is { } x
@@ -108,6 +57,27 @@ public partial class MainWindow : Window
             Content = presenter,
         };
     });
+
+    // The navigator's lists: chips, tree rows (events, countries and the starred rows each in
+    // their own row) and card strips.
+    private void BindLists()
+    {
+        DayChipList.ItemTemplate = SortChipTemplate;
+        SportChipRow.ItemTemplate = SportChipWrap.ItemTemplate = SortChipTemplate;
+        SportChipRow.ItemsPanel = SingleRowItemsPanel;
+        SportChipWrap.ItemsPanel = WrapItemsPanel;
+        TreeList.ItemsPanel = VirtualizingItemsPanel;
+        TreeList.Template = ItemsScrollTemplate;
+        TreeList.ItemTemplate = new FuncDataTemplate<NavRow>((row, _) => row switch
+        {
+            EventRow => (Control)XamlClosure_1.Build_11(null!),
+            CountryRow => ((IDataTemplate)Resources["TreeRowTemplate"]!).Build(row),
+            _ => NavRowTemplate.Build(row),
+        });
+        CardsHost.ItemsPanel = VirtualItemsPanel;
+        CardsHost.Template = ScrollingItemsTemplate;
+        CardsHost.ItemTemplate = CardStripTemplate;
+    }
 
     private static Button SortChip()
     {

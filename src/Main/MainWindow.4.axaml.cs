@@ -11,19 +11,16 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Shapes;
-using ShapePath = Avalonia.Shapes.Path;
-using ShapeLine = Avalonia.Shapes.Line;
-using ShapeRect = Avalonia.Shapes.Rectangle;
+using Avalonia.Controls.Shapes;
+using ShapePath = Avalonia.Controls.Shapes.Path;
+using ShapeLine = Avalonia.Controls.Shapes.Line;
+using ShapeRect = Avalonia.Controls.Shapes.Rectangle;
 using CyraVan.App;
-using CyraVan.Sidecar;
 
 namespace CyraVan.App.Main;
 
 public partial class MainWindow : Window
 {
-    public MainWindow() { InitializeComponent(); }
-
     #region ---------- Data models ----------
     public sealed class ProfileOpt { public string ProfileId { get; set; } = ""; public string DisplayName { get; set; } = ""; }
     #endregion

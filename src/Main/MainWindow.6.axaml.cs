@@ -10,7 +10,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using CyraVan.App.Components;
 using CyraVan.App.Theme;
 
 namespace CyraVan.App.Main;
@@ -235,10 +234,10 @@ public partial class MainWindow : Window
         var markets = new ItemsControl { Margin = new Thickness(5, 0, 5, 6) };
         markets.Bind(ItemsControl.ItemsSourceProperty, new Binding("Markets"));
         markets.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
-        markets.ItemsPanel = new FuncTemplate<Panel?>(BuildMarketsPanel);
+        markets.ItemsPanel = MarketItemsPanel;
         // Matches any item type. The arguments are ignored, and the returned control takes the
         // market as its DataContext from its container.
-        markets.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildMarketTemplate());
+        markets.ItemTemplate = MarketItemTemplate;
         body.Children.Add(markets);
 
         return card;

@@ -13,7 +13,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using CyraVan.App.Catalog;
-using CyraVan.App.Home;
 using CyraVan.App.Infrastructure;
 using CyraVan.App.Settings;
 using CyraVan.App.Text;
@@ -49,6 +48,7 @@ public partial class MainWindow : Window
         Currency.AccountCurrency = _currency;
         _settings = (Avalonia.Application.Current as App)?.Settings ?? new AppSettings();
         InitializeComponent();
+        BindLists();
         WindowChrome.Borderless(this);
 
         // The refresh interval is read through a lambda, so a settings change applies without
@@ -60,12 +60,26 @@ public partial class MainWindow : Window
         var navigator = new NavigatorViewModel(catalog, _settings);
         DataContext = navigator;
         ILadderSource ladders = session is null ? new DemoLadderSource() : new MmLadderSource(session.Client);
-        navigator.OpenLadder += (sport, league, home, away) => LadderWindow.Show(this, sport, league, home, away, ladders);
+
+        async Task<IReadOnlyList<(string Id, string Name)>> LoadMarketsAsync(string id)
+        {
+            var ev = await catalog.LoadEventAsync(id);
+            // An event that fails to load gives an empty market list rather than null.
+            return ev?.Markets.Select(m => (m.Id, m.Name)).ToList()
+                   ?? new List<(string, string)>();
+        }
+
+        // Events without a live score give null.
+        LiveScore? LoadScore(string id) =>
+            catalog.Scores.TryGetValue(id, out var s) ? s : null;
+
+        navigator.OpenLadder += (eventId, marketId, eventName, marketName) =>
+            LadderWindow.Open(this, ladders, eventId, marketId, eventName, marketName, LoadMarketsAsync, LoadScore);
         RenderHeader();
 
         // O ecrã pode ser maior que a janela: nada é fixo em pixéis, o conteúdo
         // simplesmente recalcula as colunas quando o espaço muda.
-        CardsHost.SizeChanged += (_, _) => (DataContext as NavigatorViewModel)?.Relayout();
+        CardsHost.SizeChanged += (_, e) => navigator.SetCardsWidth(e.NewSize.Width);
 
         // O idioma pode mudar a meio da sessão — a barra recompõe-se, seguindo
         // essa escolha sem reiniciar nada.
@@ -107,6 +121,10 @@ public partial class MainWindow : Window
             App.SettingsApplied -= ApplyScale;
             App.SettingsApplied -= RenderHeader;
             _latency?.Dispose();
+            LatencyWindow.CloseOpen();
+            // save the navigator's state before disposing it
+            navigator.SaveState();
+            navigator.Dispose();
             // On sign-out the catalog and ladder sources are left undisposed and only SignedOut is
             // raised; on any other close they are disposed with the window.
             if (!_signingOut)
@@ -273,11 +291,11 @@ public partial class MainWindow : Window
         // O que manda é a CONTA. O rodapé, as stakes e o do topo escrevem-se
         // todos na mesma moeda ou não se percebe nada. Sem conversão activa é
         // só a da conta; noutra moeda, ou ela é esta ou a FX provou.
-        double? rate = Currency.Rate(_settings);
+        decimal? rate = Currency.Rate(_settings);
         // With no rate the account currency is shown at factor 1. With a rate, 100 at 1.1 shows as
         // 110 in the chosen currency.
         string code = rate is null ? _currency : _settings.Currency;
-        string F(decimal v) => FormatAmount(v * (decimal)(rate ?? 1), code);
+        string F(decimal v) => FormatAmount(v * (rate ?? 1), code);
 
         BalanceText.Text = !_balance.HasValue ? "" : Loc.I.Balance(F(_balance.Value));
 
@@ -290,6 +308,10 @@ public partial class MainWindow : Window
 
         AccountStrip.IsVisible = true;
     }
+
+    // Montante com o código da moeda, na cultura dos montantes da ladder.
+    static string FormatAmount(decimal amount, string? currencyCode) =>
+        amount.ToString("N2", LadderText.MoneyCulture) + (currencyCode is { Length: > 0 } c ? " " + c : "");
 
     void Settings_Click(object sender, RoutedEventArgs e) =>
         CyraVan.App.Settings.SettingsWindow.ShowSingle(this);

@@ -117,6 +117,7 @@ namespace CyraVan.App.Main
             var strip = new ItemsControl();
             strip.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Cards"));
             strip.ItemsPanel = new FuncTemplate<Panel>(BuildCardColumns);
+            strip.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildGameCard());
             return strip;
         }
 

@@ -167,7 +167,7 @@ public static class Dialogs
         return result;
     }
 
-    public static async Task<bool> Confirm(Window owner, string title, string message, string yes, string? no)
+    public static async Task<bool> Confirm(Window owner, string title, string message, string yes, string? no = null)
     {
         var body = Res(new TextBlock { Text = message, FontSize = 13, TextWrapping = TextWrapping.Wrap },
             TextBlock.ForegroundProperty, "Bp.Text");

@@ -691,7 +691,7 @@ namespace CyraVan.App.Settings
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
                 // Rows are matched to profiles by name; an unknown name falls back to the main
                 // settings.
-                if (!editing) row.Children.Add(SmallButton(P("Editar", "Editar", "Edit", "Uredi"), () => { _target = main ? _settings : ProfileBook.Find(_settings.Profiles, n) ?? _settings; Render(); }));
+                if (!editing) row.Children.Add(SmallButton(P("Editar", "Editar", "Edit", "Uredi"), () => { _target = main ? _settings : (IProfile)ProfileBook.Find(_settings.Profiles, n) ?? _settings; Render(); }));
                 if (!main) row.Children.Add(SmallButton(P("Renomear", "Renombrar", "Rename", "Preimenuj"), () => _ = RenameProfileAsync(n)));
                 var export = SmallButton(P("Exportar", "Exportar", "Export", "Izvezi"), () => { });
                 export.Flyout = ExportMenu(n);
@@ -848,7 +848,7 @@ namespace CyraVan.App.Settings
         }
 
         private IProfile ByName(string name) =>
-            name == MainProfileName ? _settings : ProfileBook.Find(_settings.Profiles, name) ?? _settings;
+            name == MainProfileName ? _settings : (IProfile)ProfileBook.Find(_settings.Profiles, name) ?? _settings;
 
         private async Task ImportProfileAsync()
         {
@@ -1241,7 +1241,7 @@ namespace CyraVan.App.Settings
 
         /// <summary>Igual ao Stepper de cima, para valores inteiros.</summary>
         private void Stepper(string label, Func<int> get, Action<decimal> set, decimal min, decimal max, decimal step, string format)
-            => Stepper(label, () => get(), set, min, max, step, format);
+            => Stepper(label, () => (decimal)get(), set, min, max, step, format);
 
         /// <summary>Campo livre de números decimais positivos, validado ao perder o foco ou com Enter;
         /// Esc repõe o valor guardado.</summary>

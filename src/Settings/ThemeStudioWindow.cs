@@ -525,6 +525,50 @@ public sealed partial class ThemeStudioWindow : Window
 	// Window chrome
 	// =====================================================================
 
+	/// <summary>The chrome: a title bar to drag, the themes bar, the scrolled sections and
+	/// Cancel / Done. What the studio opened with is kept for Cancel.</summary>
+	private ThemeStudioWindow(AppSettings settings)
+	{
+		_settings = settings;
+		_before = SavedTheme.From(settings, settings.ThemeName ?? "");
+		_beforeName = settings.ThemeName;
+		Title = P("Estúdio de temas", "Estudio de temas", "Theme studio", "Studio tema");
+		Width = 900;
+		Height = 760;
+		WindowChrome.Borderless(this);
+		Res(this, BackgroundProperty, "Bp.Background");
+
+		var title = Res(new TextBlock { Text = Title, FontSize = 15, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "Bp.Text");
+		var close = new Button { Classes = { "icon", "danger" }, Width = 26, Height = 26, Content = new PathIcon { Width = 10, Height = 10, Data = WcIcons.Close } };
+		close.Click += OnCloseClick;
+		var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Background = Brushes.Transparent, Margin = new Thickness(16, 10, 10, 8), Children = { title, close } };
+		Grid.SetColumn(close, 1);
+		top.PointerPressed += OnTitlePointerPressed;
+
+		_bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(16, 0, 16, 10) };
+		_body = new StackPanel { Spacing = 6, Margin = new Thickness(16, 0, 16, 16) };
+		_scroll = new ScrollViewer { Content = _body };
+
+		var cancel = new Button { Classes = { "outline" }, Content = Loc.I["Cancel"] };
+		cancel.Click += OnCancelClick;
+		var done = new Button { Classes = { "primary" }, Content = P("Concluído", "Listo", "Done", "Gotovo") };
+		done.Click += OnDoneClick;
+		var footer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(16, 10), Children = { cancel, done } };
+
+		var root = new DockPanel();
+		DockPanel.SetDock(top, Dock.Top);
+		DockPanel.SetDock(_bar, Dock.Top);
+		DockPanel.SetDock(footer, Dock.Bottom);
+		root.Children.Add(top);
+		root.Children.Add(_bar);
+		root.Children.Add(footer);
+		root.Children.Add(_scroll);
+		Content = Res(new Border { BorderThickness = new Thickness(1), Child = root }, Border.BorderBrushProperty, "Bp.Border");
+
+		KeyDown += OnWindowKeyDown;
+		Render();
+	}
+
 	private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();
 
 	private void OnTitlePointerPressed(object? sender, PointerPressedEventArgs e)

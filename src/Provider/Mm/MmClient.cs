@@ -1,5 +1,4 @@
 using CyraVan.App.Infrastructure;
-using CyraVan.App.Model;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;

@@ -176,3 +176,6 @@ public sealed class MatchTimeline
                         System.Globalization.CultureInfo.InvariantCulture, out var i) ? i : (int?)null;
 
 }
+
+/// <summary>The kind of a match incident on the timeline.</summary>
+public enum IncidentKind { Goal, YellowCard, RedCard, Substitution, Other }

@@ -72,6 +72,7 @@ public partial class MainWindow : Window
         {
             EventRow => (Control)XamlClosure_1.Build_11(null!),
             CountryRow => ((IDataTemplate)Resources["TreeRowTemplate"]!).Build(row),
+            LeagueRow => ((IDataTemplate)Resources["FavoriteRowTemplate"]!).Build(row),
             _ => NavRowTemplate.Build(row),
         });
         CardsHost.ItemsPanel = VirtualItemsPanel;

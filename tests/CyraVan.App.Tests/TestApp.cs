@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using CyraVan.App.Infrastructure;
 using CyraVan.App.Theme;
 
 [assembly: AvaloniaTestApplication(typeof(CyraVan.App.Tests.TestApp))]
@@ -11,6 +12,18 @@ namespace CyraVan.App.Tests;
 public static class TestApp
 {
     public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "cyravan-tests-" + Environment.ProcessId);
+
+    /// The app's one settings object, back to its defaults (it is shared by every window).
+    public static AppSettings FreshSettings()
+    {
+        var settings = ((App)Application.Current!).Settings;
+        settings.CopyFrom(new AppSettings());
+        settings.ConfirmExit = false;
+        return settings;
+    }
+
+    /// The app's settings as they stand.
+    public static AppSettings Settings() => ((App)Application.Current!).Settings;
 
     public static AppBuilder BuildAvaloniaApp()
     {

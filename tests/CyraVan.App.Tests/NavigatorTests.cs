@@ -1,0 +1,83 @@
+using Avalonia.Headless.XUnit;
+using CyraVan.App.Main;
+using Xunit;
+
+namespace CyraVan.App.Tests;
+
+/// The navigator over the demo catalogue, through the real main window.
+public class NavigatorTests
+{
+    static NavigatorViewModel Open()
+    {
+        TestApp.FreshSettings();
+        var main = new MainWindow();
+        main.Show();
+        return (NavigatorViewModel)main.DataContext!;
+    }
+
+    static IEnumerable<string> Events(NavigatorViewModel nav) => nav.Rows.OfType<EventRow>().Select(r => r.Info.Name);
+
+    [AvaloniaFact]
+    public void Day_chip_keeps_the_countries_with_games_that_day()
+    {
+        var nav = Open();
+        nav.SelectDayCommand.Execute("Tomorrow");
+        Assert.Equal(new[] { "England", "Serbia", "Spain" }, nav.Rows.OfType<CountryRow>().Select(r => r.Title));
+        Assert.True(nav.DayChips.Single(c => c.Key == "Tomorrow").IsSelected);
+    }
+
+    [AvaloniaFact]
+    public void Live_filter_and_search_narrow_the_events()
+    {
+        var nav = Open();
+        nav.FilterLiveOnly = true;
+        Assert.Equal(new[] { "Sporting CP v FC Porto", "Crvena Zvezda v Partizan" }.Order(), Events(nav).Order());
+        nav.SearchText = "porto";
+        Assert.Equal(new[] { "Sporting CP v FC Porto" }, Events(nav));
+        nav.FilterLiveOnly = false;
+        nav.SearchText = "no such thing";
+        Assert.True(nav.IsEmpty);
+    }
+
+    [AvaloniaFact]
+    public void Favourite_league_filter_and_volume_sort()
+    {
+        var nav = Open();
+        nav.SetSort("volume");
+        nav.FilterFavorites = true;
+        Assert.True(nav.IsEmpty);
+        nav.FilterFavorites = false;
+        nav.Rows.OfType<CountryRow>().Single(r => r.Title == "Portugal").Activate.Execute(null);
+        nav.Rows.OfType<LeagueRow>().Single(r => r.Title == "Liga Portugal").IsFavorite = true;
+        nav.FilterFavorites = true;
+        // Both Liga Portugal games, the busier one first (by start time Sporting would lead).
+        Assert.Equal(new[] { "SL Benfica v SC Braga", "Sporting CP v FC Porto" }, Events(nav));
+    }
+
+    [AvaloniaFact]
+    public void Market_star_is_saved_and_shown_in_tree_and_cards()
+    {
+        var nav = Open();
+        nav.SearchText = "Arsenal";
+        nav.Rows.OfType<EventRow>().Single().Activate.Execute(null);
+        nav.Rows.OfType<MarketRow>().First(m => m.Market.Name == "Half Time").IsFavorite = true;
+        var settings = TestApp.Settings();
+        Assert.Contains("Half Time", settings.FavoriteMarketNames);
+        nav.IsGridView = true;
+        var card = nav.CardRows.SelectMany(r => r.Cards).Single();
+        card.Toggle.Execute(null);
+        Assert.True(card.Markets.Single(m => m.Name == "Half Time").IsFavorite);
+    }
+
+    [AvaloniaFact]
+    public void State_saved_on_close_is_restored_on_the_next_start()
+    {
+        var nav = Open();
+        nav.FilterLiveOnly = true;
+        nav.SelectDayCommand.Execute("Today");
+        nav.SaveState();
+        var again = (NavigatorViewModel)new MainWindow().DataContext!;
+        Assert.True(again.FilterLiveOnly);
+        Assert.True(again.DayChips.Single(c => c.Key == "Today").IsSelected);
+    }
+}

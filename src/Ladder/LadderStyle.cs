@@ -109,8 +109,8 @@ namespace CyraVan.App.Ladder
         public bool PresetsBelowGrid { get; set; }
         public double PresetChipPadding { get; set; }
 
-        public List<LadderColumn> Columns { get; set; }
-        public List<LadderColumn> Hidden { get; set; }
+        public List<LadderColumn> Columns { get; set; } = DefaultColumns.ToList();
+        public List<LadderColumn> Hidden { get; set; } = DefaultHidden.ToList();
 
         // The default widths when nothing has been resized.
         public static double DefaultWidth(LadderColumn c) => c switch

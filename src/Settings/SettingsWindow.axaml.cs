@@ -204,7 +204,8 @@ namespace CyraVan.App.Settings
             // Reverses the layout from BuildProfileCombo. Item i maps to Profiles[i − 1], and
             // anything out of range falls back to the main settings.
             _target = i != 0 && i <= _settings.Profiles.Count ? _settings.Profiles[i - 1] : _settings;
-            Render();
+            // Depois: o Render limpa os items deste combo, e a meio da própria escolha o Avalonia rebenta.
+            Avalonia.Threading.Dispatcher.UIThread.Post(Render);
         }
 
         private void BuildTab()

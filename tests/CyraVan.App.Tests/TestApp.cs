@@ -4,6 +4,8 @@ using CyraVan.App.Infrastructure;
 using CyraVan.App.Theme;
 
 [assembly: AvaloniaTestApplication(typeof(CyraVan.App.Tests.TestApp))]
+// One app, one settings object, one exchange account state: the tests take turns.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CyraVan.App.Tests;
 
@@ -24,6 +26,23 @@ public static class TestApp
 
     /// The app's settings as they stand.
     public static AppSettings Settings() => ((App)Application.Current!).Settings;
+
+    /// The checkout's root (where CyraVan.sln is).
+    public static string RepoRoot { get; } = FindRoot();
+
+    static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir!.FullName, "CyraVan.sln"))) dir = dir.Parent;
+        return dir.FullName;
+    }
+
+    /// Lets the UI thread run until the condition holds (at most 20 s).
+    public static async Task Until(Func<bool> condition)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition() && sw.Elapsed < TimeSpan.FromSeconds(20)) await Task.Delay(50);
+    }
 
     public static AppBuilder BuildAvaloniaApp()
     {

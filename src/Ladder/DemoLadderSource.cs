@@ -15,6 +15,12 @@ public sealed class DemoLadderSource : ILadderSource
     /// further, so depth shifts between refreshes.
     /// </summary>
     private readonly Random _rnd = new(11);
+    /// <summary>
+    /// Trades at the fair price, drawn apart from the depth so its sequence stays the same: each
+    /// call adds to every runner's volume, which the graph and the volume column record.
+    /// </summary>
+    private readonly Random _trades = new(5);
+    private readonly decimal[] _traded = new decimal[3];
     private readonly List<MmOffer> _offers = new();
     private int _id;
 
@@ -60,7 +66,8 @@ public sealed class DemoLadderSource : ILadderSource
                 lay[Ticks.All[at + 1 + k]] = Math.Round(350m + 1500m / (1 + k) + _rnd.Next(0, 250), 0);
             }
 
-            return new RunnerBook { Id = r.id, Name = r.name, SortPriority = i, Ltp = r.fair, Volume = 52_000 - i * 9_000, Back = back, Lay = lay };
+            _traded[i] += _trades.Next(0, 300);
+            return new RunnerBook { Id = r.id, Name = r.name, SortPriority = i, Ltp = r.fair, Volume = 52_000 - i * 9_000 + _traded[i], Back = back, Lay = lay };
         }).ToList();
 
         return Task.FromResult(new MarketBook { Id = marketId, EventId = eventId, EventName = "Arsenal v Liverpool", Name = "Match Odds", Volume = 143_250m, Runners = runners });

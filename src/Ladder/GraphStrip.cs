@@ -25,6 +25,13 @@ public sealed class GraphStrip : PaintedPart
 
     internal LadderWindow.RunnerPane? Pane { get; set; }
 
+    /// <summary>A span as the slot keeps it, in whole minutes (0 = all)…</summary>
+    internal static int Minutes(int span) => Spans[Math.Clamp(span, 0, Spans.Length - 1)].Span is { } d ? (int)d.TotalMinutes : 0;
+
+    /// <summary>…and back: the shortest span that holds those minutes (1 gives 15m, 300 gives all).</summary>
+    internal static int SpanOf(int minutes) =>
+        minutes <= 0 ? Spans.Length - 1 : Array.FindIndex(Spans, s => s.Span is not { } d || d.TotalMinutes >= minutes);
+
     private Point? _mouse;
 
     protected override Size MeasureOverride(Size availableSize) =>

@@ -426,7 +426,8 @@ public sealed partial class LadderWindow
         if (first.Runner?.BestBack is { } b) await PlaceAtAsync(first, true, Ticks.IndexOf(b) + 3, false, confirm: false);
         if (second.Runner?.BestLay is { } l) await PlaceAtAsync(second, false, Ticks.IndexOf(l) - 3, false, confirm: false);
         GraphOn = true;
-        foreach (var p in _panes) p.BetsOn = true;
+        // The graph over its whole record ("All"): the few seconds seen so far fill its width.
+        foreach (var p in _panes) { p.BetsOn = true; p.GraphSpan = 3; }
         Relayout();
         await Task.Delay(300);
         if (first.Runner?.BestLay is { } lay) first.Grid?.HoverCell("l:" + Ticks.IndexOf(lay).ToString(CultureInfo.InvariantCulture));

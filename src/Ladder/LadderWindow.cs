@@ -40,6 +40,8 @@ public sealed partial class LadderWindow : Window
     private IProfile _profile;
     /// <summary>The profile picked for this slot by name; null lets the rules (or the main settings) decide.</summary>
     private string? _profileName;
+    /// <summary>The market's sport as the catalog keys it (e.g. "SportSoccer"), for the automatic rules.</summary>
+    private string? _sportKey;
     private List<SlotColumn>? _slotColumns;
 
     private List<RunnerPane> _panes = new();
@@ -67,6 +69,8 @@ public sealed partial class LadderWindow : Window
     public bool IsPreview { get; }
     public int Slot { get; private set; }
     public bool GraphOn { get; private set; }
+    /// <summary>The match timeline bar, where the market has one.</summary>
+    public bool TimelineOn { get; private set; } = true;
     public bool Compact { get; private set; }
     public LadderStyle CurrentLook => _profile.Ladder;
     public AppSettings? Settings => _settings;
@@ -105,17 +109,19 @@ public sealed partial class LadderWindow : Window
         _body = new LadderBody(this) { Child = new Panel { Children = { _frame, _notice } } };
         Content = _body;
         LadderStyle.Changed += OnStyleChanged;
+        App.SettingsApplied += OnSettingsApplied;
         Relayout();
 
         if (preview) return;
         WindowChrome.Borderless(this);
         Opened += (_, _) => { _ = Start(); _ = LoadMarketsAsync(); };
         Closing += OnClosing;
+        // Guardado antes de fechar: depois a janela já não sabe onde estava (a posição volta a 0,0).
+        Closing += (_, e) => { if (!e.Cancel) SaveLayout(); };
         Closed += (_, _) =>
         {
             Stop();
             Ladders.Remove(this);
-            SaveLayout();
             _settings.Save();
         };
         // Com a opção ligada, a ladder vem para a frente quando o rato entra.
@@ -125,19 +131,22 @@ public sealed partial class LadderWindow : Window
     /// <summary>
     /// Opens a ladder on the market, in the lowest slot no open ladder holds, with that slot's
     /// stored layout. loadMarkets lists the event's markets (switching and line stepping);
-    /// loadScore gives the live score shown in the info row.
+    /// loadScore gives the live score shown in the info row; sportKey (the catalog's
+    /// <see cref="Sport.NameKey"/>) lets the automatic profile rules see the sport.
     /// </summary>
     public static void Open(Window owner, ILadderSource source, string eventId, string marketId, string eventName, string marketName,
-        Func<string, Task<IReadOnlyList<(string Id, string Name)>>>? loadMarkets = null, Func<string, LiveScore?>? loadScore = null)
+        Func<string, Task<IReadOnlyList<(string Id, string Name)>>>? loadMarkets = null, Func<string, LiveScore?>? loadScore = null,
+        string? sportKey = null)
     {
         var settings = (Application.Current as App)?.Settings ?? new AppSettings();
         int slot = 0;
         while (Ladders.Any(w => w.Slot == slot)) slot++;
         var stored = slot < settings.LadderSlots.Count ? settings.LadderSlots[slot] : null;
         var w = new LadderWindow(source, eventId, marketId, eventName, marketName, settings,
-            ProfileFor(settings, stored?.Profile), stored?.Profile, false, loadMarkets, loadScore)
+            ProfileFor(settings, stored?.Profile, sportKey, AutoProfileRule.KindOf(marketName)), stored?.Profile, false, loadMarkets, loadScore)
         {
             Slot = slot,
+            _sportKey = sportKey,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
         };
         if (stored != null) w.ApplyLayout(stored);
@@ -201,6 +210,7 @@ public sealed partial class LadderWindow : Window
         _cts?.Cancel();
         _source.OffersPushed -= OnOffersPushed;
         LadderStyle.Changed -= OnStyleChanged;
+        App.SettingsApplied -= OnSettingsApplied;
         _noticeTimer.Stop();
     }
 
@@ -240,7 +250,7 @@ public sealed partial class LadderWindow : Window
         if (MarketName.Length == 0) MarketName = book.Name;
         var runners = book.Runners.OrderBy(r => r.SortPriority).ToList();
         bool relayout = !runners.Select(r => r.Id).SequenceEqual(_panes.Select(p => p.Id))
-                        || (book.Timeline != null) != (_timelineBar != null) && !Compact;
+                        || (book.Timeline != null && TimelineOn && !Compact) != (_timelineBar != null);
         if (relayout)
         {
             var old = _panes.ToDictionary(p => p.Id);
@@ -273,7 +283,7 @@ public sealed partial class LadderWindow : Window
         if (decimal.TryParse(col.Stake, NumberStyles.Number, CultureInfo.InvariantCulture, out var stake)) p.SetStake(stake);
         p.Type = (StakeType)Math.Clamp(col.StakeType, 0, 3);
         p.BetsOn = col.Bets;
-        p.GraphSpan = Math.Clamp(col.GraphSpan, 0, 3);
+        p.GraphSpan = GraphStrip.SpanOf(col.GraphSpan);
     }
 
     /// <summary>Works out every pane's P/L from the matched offers, and repaints.</summary>
@@ -300,7 +310,19 @@ public sealed partial class LadderWindow : Window
         foreach (var part in _parts) part.InvalidateVisual();
     }
 
-    private void OnStyleChanged() => Relayout();
+    private void OnStyleChanged()
+    {
+        // A pré-visualização segue também o stake e o tipo por omissão do perfil em edição.
+        if (IsPreview) foreach (var p in _panes) { p.SetStake(_profile.LadderStake); p.Type = CurrentLook.StakeType; }
+        Relayout();
+    }
+
+    // Cancelar nas opções repõe perfis novos (outros objectos): o da janela volta a ser procurado pelo nome.
+    private void OnSettingsApplied()
+    {
+        if (_profile is Profile p) _profile = ProfileBook.Find(_settings.Profiles, p.Name) ?? (IProfile)_settings;
+        Relayout();
+    }
 
     // --- layout ---
 
@@ -320,7 +342,7 @@ public sealed partial class LadderWindow : Window
         DockPanel.SetDock(top, Dock.Top);
         dock.Children.Add(top);
         _timelineBar = null;
-        if (!Compact && Book?.Timeline is { } tl)
+        if (!Compact && TimelineOn && Book?.Timeline is { } tl)
         {
             _timelineBar = Part(new MatchTimelineBar { Timeline = tl });
             DockPanel.SetDock(_timelineBar, Dock.Top);
@@ -409,6 +431,12 @@ public sealed partial class LadderWindow : Window
     private void ToggleGraph()
     {
         GraphOn = !GraphOn;
+        Relayout();
+    }
+
+    private void ToggleTimeline()
+    {
+        TimelineOn = !TimelineOn;
         Relayout();
     }
 
@@ -515,6 +543,7 @@ public sealed partial class LadderWindow : Window
             Item(menu, prof.Name, () => UseProfile(prof), ReferenceEquals(_profile, prof));
         menu.Items.Add(new Separator());
         Item(menu, Loc.I.Pick("Gráfico", "Gráfico", "Graph", "Grafikon"), ToggleGraph, GraphOn);
+        Item(menu, Loc.I.Pick("Linha do jogo", "Línea del partido", "Match timeline", "Tok utakmice"), ToggleTimeline, TimelineOn);
         Item(menu, Loc.I.Pick("Centrar as ladders", "Centrar las ladders", "Centre the ladders", "Centriraj lestvice"), CentreAll);
         Item(menu, Loc.I.Pick("Fechar a posição (cash out)", "Cerrar la posición (cash out)", "Close the position (cash out)", "Zatvori poziciju (cash out)"), () => _ = CashOutAsync());
         Item(menu, Loc.I.Pick("Cancelar todas as por casar", "Cancelar todas las no casadas", "Cancel all unmatched", "Otkaži sve neuparene"),
@@ -538,14 +567,13 @@ public sealed partial class LadderWindow : Window
     // --- profile and slot ---
 
     /// <summary>
-    /// The slot's profile by name, else the first automatic rule that applies, else the main
-    /// settings. The window knows neither the sport nor the market kind, so only a rule with
-    /// "*" for both applies here.
+    /// The slot's profile by name, else the first automatic rule that matches the market's sport
+    /// and kind and names a profile that exists, else the main settings.
     /// </summary>
-    internal static IProfile ProfileFor(AppSettings s, string? name)
+    internal static IProfile ProfileFor(AppSettings s, string? name, string? sportKey, string kind)
     {
         if (!string.IsNullOrEmpty(name) && ProfileBook.Find(s.Profiles, name) is { } named) return named;
-        foreach (var rule in s.AutoProfiles.Where(r => r.Sport == "*" && r.Kind == "*"))
+        foreach (var rule in s.AutoProfiles.Where(r => r.Matches(sportKey, kind)))
             if (ProfileBook.Find(s.Profiles, rule.Profile) is { } byRule) return byRule;
         return s;
     }
@@ -568,16 +596,16 @@ public sealed partial class LadderWindow : Window
                 Stake = p.Stake.ToString("0.##", CultureInfo.InvariantCulture),
                 StakeType = (int)p.Type,
                 Bets = p.BetsOn,
-                GraphSpan = p.GraphSpan,
+                GraphSpan = GraphStrip.Minutes(p.GraphSpan),
             }).ToList(),
             // Estes não se mexem aqui: ficam como estavam.
             RunnerCounts = old?.RunnerCounts,
             RunnerColumns = old?.RunnerColumns,
-            TimelineOn = old?.TimelineOn ?? false,
+            TimelineOn = TimelineOn,
         };
     }
 
-    /// <summary>Takes a stored layout live: place, size, on-top, compact, graph, profile and the panes' stakes.</summary>
+    /// <summary>Takes a stored layout live: place, size, on-top, compact, graph, timeline, profile and the panes' stakes.</summary>
     public void ApplyLayout(LadderSlot slot)
     {
         if (slot.Bounds is { Length: 4 } b && b[2] > 0 && b[3] > 0)
@@ -592,8 +620,9 @@ public sealed partial class LadderWindow : Window
         WindowState = slot.Maximized ? WindowState.Maximized : WindowState.Normal;
         Compact = slot.Compact;
         GraphOn = slot.GraphOn;
+        TimelineOn = slot.TimelineOn;
         _profileName = slot.Profile;
-        _profile = ProfileFor(_settings, slot.Profile);
+        _profile = ProfileFor(_settings, slot.Profile, _sportKey, AutoProfileRule.KindOf(MarketName));
         _slotColumns = slot.Columns;
         for (int i = 0; i < _panes.Count; i++) ApplyColumn(_panes[i], i);
         Relayout();

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using CyraVan.App.Provider.Mm;
 
 namespace CyraVan.App.Ladder;
 
@@ -34,6 +35,22 @@ public sealed class AutoProfileRule
     public string Kind { get; set; } = "*";
     /// <summary>A profile's name.</summary>
     public string Profile { get; set; } = "";
+
+    /// <summary>The sport goes by the catalog's key (<see cref="CyraVan.App.Catalog.Sport.NameKey"/>), so "football"
+    /// also matches the exchange's "soccer".</summary>
+    public bool Matches(string? sportKey, string kind) =>
+        (Sport == "*" || sportKey != null && MmCatalog.SportKey(Sport) == sportKey) && (Kind == "*" || Kind == kind);
+
+    /// <summary>The kind a market's name tells: "Over/Under 2.5 Goals" and "Total Points" are
+    /// OverUnder, "Match Odds" and "Moneyline" Outcomes; anything unknown is Other.</summary>
+    public static string KindOf(string market) => market.ToLowerInvariant() switch
+    {
+        var m when m.Contains("correct score") => "CorrectScore",
+        var m when m.Contains("handicap") => "Handicap",
+        var m when m.Contains("over/under") || m.Contains("total") => "OverUnder",
+        var m when m.Contains("match odds") || m.Contains("moneyline") || m.Contains("winner") || m.Contains("1x2") => "Outcomes",
+        _ => "Other",
+    };
 }
 
 /// <summary>Profiles as JSON, and as one-line codes for copying from one machine to another.</summary>

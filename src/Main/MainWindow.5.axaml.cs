@@ -21,6 +21,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             // Panel draws children in the order they are added, so the guides go in first to stay
             // behind the button.
             row.Children.Add(guides);
+            BindResource(guides, TreeGuides.GuideBrushProperty, "Bp.TreeGuides");
             BindResource(guides, TreeGuides.FolderBrushProperty, "Bp.Folder");
             BindResource(guides, TreeGuides.FolderOpenBrushProperty, "Bp.Accent");
             BindResource(guides, TreeGuides.PanelBrushProperty, "Bp.Panel");

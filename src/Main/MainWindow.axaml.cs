@@ -73,8 +73,12 @@ public partial class MainWindow : Window
         LiveScore? LoadScore(string id) =>
             catalog.Scores.TryGetValue(id, out var s) ? s : null;
 
+        // The event's sport, as the catalog keys it, picks the ladder's automatic profile.
+        string? SportKey(string id) =>
+            catalog.Sports.FirstOrDefault(s => s.Id == catalog.Events.FirstOrDefault(e => e.Id == id)?.SportId)?.NameKey;
+
         navigator.OpenLadder += (eventId, marketId, eventName, marketName) =>
-            LadderWindow.Open(this, ladders, eventId, marketId, eventName, marketName, LoadMarketsAsync, LoadScore);
+            LadderWindow.Open(this, ladders, eventId, marketId, eventName, marketName, LoadMarketsAsync, LoadScore, SportKey(eventId));
         RenderHeader();
 
         // O ecrã pode ser maior que a janela: nada é fixo em pixéis, o conteúdo

@@ -45,6 +45,7 @@ namespace CyraVan.App.Main
             // and span the full row.
             var guides = new TreeGuides();
             root.Children.Add(guides);
+            BindResource(guides, TreeGuides.GuideBrushProperty, "Bp.TreeGuides");
             BindResource(guides, TreeGuides.FolderBrushProperty, "Bp.Folder");
             BindResource(guides, TreeGuides.FolderOpenBrushProperty, "Bp.Accent");
             BindResource(guides, TreeGuides.PanelBrushProperty, "Bp.Panel");

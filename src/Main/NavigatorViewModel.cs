@@ -145,6 +145,7 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
         // choices over them.
         if (Enum.TryParse(settings.NavigatorStartTab, out NavTab startTab))
         {
+            _tab = startTab;
             _favOnly = startTab is NavTab.Favorites or NavTab.FavoriteMarkets;
             _liveOnly = startTab == NavTab.Live;
         }

@@ -108,7 +108,8 @@ namespace CyraVan.App.Settings
         {
             // The rate line is only shown on the Ladder tab, so a late rate triggers a redraw only
             // if that tab is still open.
-            if (await Currency.RefreshAsync(_settings) && _tab == Tab.Ladder) Render();
+            // A taxa nova vale também para a app: o cabeçalho e as ladders convertem com ela.
+            if (await Currency.RefreshAsync(_settings)) Changed(rebuild: _tab == Tab.Ladder);
         }
 
         private void OnLanguageChanged(object sender, PropertyChangedEventArgs e)
@@ -285,7 +286,7 @@ namespace CyraVan.App.Settings
                 Currency.Choices.Select(c => (c, Currency.NameOf(c))).ToArray(), () => _settings.Currency,
                 v => { _settings.Currency = v; _ = RefreshFxAsync(); }, rebuild: true);
             // The note only shows when a currency other than the account one is chosen.
-            if (_settings.Currency != "account")
+            if (_settings.Currency != "account" && _settings.Currency != Currency.AccountCurrency)
                 Note((Currency.RateLine(_settings) ?? P("Sem taxa de câmbio ainda.", "Sin tipo de cambio todavía.",
                         "No exchange rate yet.", "Još nema kursa.")) + " · " +
                      P("As stakes escrevem-se nesta moeda.", "Las stakes se escriben en esta moneda.",
@@ -534,7 +535,8 @@ namespace CyraVan.App.Settings
             // capture running, Esc cancels the whole window, unless focus is in a TextBox. In that
             // case the key is left unhandled so it reaches the field's own KeyDown handler, and
             // DecimalBox uses Esc to restore its value instead.
-            if (_capturing is not ShortcutAction action) { if (e.Key == Key.Escape && FocusManager?.GetFocusedElement() is not TextBox) { Cancel(); e.Handled = true; } return; }
+            // Com a lista de um combo aberta, o Esc é dela: fecha a lista, não a janela.
+            if (_capturing is not ShortcutAction action) { if (e.Key == Key.Escape && FocusManager?.GetFocusedElement() is not (TextBox or ComboBox { IsDropDownOpen: true })) { Cancel(); e.Handled = true; } return; }
             // While a capture is listening, every key-down is marked handled, even the ones that
             // fall through to the return below. This keeps typed keys from reaching buttons or
             // text boxes in the window.
@@ -543,7 +545,9 @@ namespace CyraVan.App.Settings
             // A lone Ctrl, Alt or Shift never finishes a capture on key-down. It is only added to
             // _heldMods, so pressing Ctrl and then K yields a Ctrl gesture, while pressing and
             // releasing Ctrl alone is handled by OnKeyUpTunnel.
-            if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt or Key.LeftShift or Key.RightShift) { _heldMods |= e.KeyModifiers; return; }
+            // No X11 a própria tecla ainda não vem nos modificadores do seu KeyDown: junta-se à mão.
+            if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt or Key.LeftShift or Key.RightShift)
+            { _heldMods |= e.KeyModifiers | (e.Key is Key.LeftCtrl or Key.RightCtrl ? KeyModifiers.Control : e.Key is Key.LeftAlt or Key.RightAlt ? KeyModifiers.Alt : KeyModifiers.Shift); return; }
             // Backspace stores an empty gesture, which the box shows as "—".
             if (e.Key == Key.Back) Shortcuts.Set(_target, action, "");
             else if (Shortcuts.Gesture(e.Key, e.KeyModifiers) is { } gesture) Shortcuts.Set(_target, action, gesture);
@@ -1075,6 +1079,7 @@ namespace CyraVan.App.Settings
             Choice(Loc.I["Density"],
                 [("compact", Loc.I["DensityCompact"]), ("normal", Loc.I["DensityNormal"]), ("relaxed", Loc.I["DensityRelaxed"])],
                 () => _settings.RowDensity, v => _settings.RowDensity = v);
+            Toggle(Loc.I["ShowGuides"], () => _settings.ShowGuides, v => _settings.ShowGuides = v);
             Toggle(Loc.I["ShowCounts"], () => _settings.ShowCounts, v => _settings.ShowCounts = v);
             Toggle(Loc.I["ShowVolume"], () => _settings.ShowVolume, v => _settings.ShowVolume = v);
 

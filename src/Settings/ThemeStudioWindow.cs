@@ -122,6 +122,8 @@ public sealed partial class ThemeStudioWindow : Window
 	private readonly AppSettings _settings;
 	private readonly SavedTheme _before;
 	private readonly string? _beforeName;
+	// TextHinting is edited here but is not part of a SavedTheme, so Cancel keeps it apart.
+	private readonly string _beforeHinting;
 
 	private readonly StackPanel _body;
 	private readonly ScrollViewer _scroll;
@@ -301,6 +303,7 @@ public sealed partial class ThemeStudioWindow : Window
 				// the newest first.
 				_settings.RecentColours.Remove(hex);
 				_settings.RecentColours.Insert(0, hex);
+				if (_settings.RecentColours.Count > 12) _settings.RecentColours.RemoveRange(12, _settings.RecentColours.Count - 12);
 				Edited();
 			};
 
@@ -516,6 +519,7 @@ public sealed partial class ThemeStudioWindow : Window
 		// and applied before the window closes, so the restored theme persists.
 		_before.ApplyTo(_settings);
 		_settings.ThemeName = _beforeName;
+		_settings.TextHinting = _beforeHinting;
 		_settings.Save();
 		App.ApplySettings();
 		Close();
@@ -532,9 +536,11 @@ public sealed partial class ThemeStudioWindow : Window
 		_settings = settings;
 		_before = SavedTheme.From(settings, settings.ThemeName ?? "");
 		_beforeName = settings.ThemeName;
+		_beforeHinting = settings.TextHinting;
 		Title = P("Estúdio de temas", "Estudio de temas", "Theme studio", "Studio tema");
 		Width = 900;
 		Height = 760;
+		WindowStartupLocation = WindowStartupLocation.CenterOwner;
 		WindowChrome.Borderless(this);
 		Res(this, BackgroundProperty, "Bp.Background");
 

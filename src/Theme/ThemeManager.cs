@@ -175,6 +175,11 @@ public static class ThemeManager
         app.Resources["Bp.TreeFont"] = (double)Math.Clamp(s.TreeFontSize, 10, 18);
         app.Resources["Bp.ShowCounts"] = s.ShowCounts;
         app.Resources["Bp.ShowVolume"] = s.ShowVolume;
+        // As guias da árvore: o pincel delas, ou nada quando estão desligadas.
+        app.Resources["Bp.TreeGuides"] = s.ShowGuides ? app.Resources["Bp.Guide"] : null;
+        // Dicas e suavização do texto vivem em cada janela (os filhos herdam-nas).
+        _applied = s;
+        foreach (var w in OpenWindows) WindowOptions(w);
 
         // Corner radius drives every container generically: buttons,
         // fields, menus, popups. One knob changes the visual language (0 = hard).
@@ -209,6 +214,36 @@ public static class ThemeManager
             // Size is a percentage of the base: header 12 at 90 gives 10.8.
             app.Resources["Bp.Z." + id + ".Size"] = Math.Round(baseSize * (z?.Size ?? 100) / 100.0, 1);
         }
+    }
+
+    private static AppSettings? _applied;
+    private static readonly HashSet<Window> OpenWindows = new();
+
+    // Também as janelas que abrem depois: cada uma recebe as opções ao abrir.
+    static ThemeManager()
+    {
+        Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => { OpenWindows.Add(w); WindowOptions(w); });
+        Window.WindowClosedEvent.AddClassHandler<Window>((w, _) => OpenWindows.Remove(w));
+    }
+
+    /// <summary>ShowTooltips desliga as dicas da janela inteira; TextRendering e TextHinting são o
+    /// modo do texto dela.</summary>
+    private static void WindowOptions(Window w)
+    {
+        if (_applied is not { } s) return;
+        ToolTip.SetServiceEnabled(w, s.ShowTooltips);
+        TextOptions.SetTextRenderingMode(w, s.TextRendering switch
+        {
+            "subpixel" => TextRenderingMode.SubpixelAntialias,
+            "alias" => TextRenderingMode.Alias,
+            _ => TextRenderingMode.Antialias,
+        });
+        TextOptions.SetTextHintingMode(w, s.TextHinting switch
+        {
+            "light" => TextHintingMode.Light,
+            "strong" => TextHintingMode.Strong,
+            _ => TextHintingMode.None,
+        });
     }
 
     /// <summary>Zona → (tamanho base, peso base, usa numérica). Os defaults são

@@ -108,7 +108,7 @@ public sealed class BetsPanel : PaintedPart
             var rawOdds = isMatched && o.AvgMatched is > 1 ? o.AvgMatched.Value : o.Odds;   // raw: convert once
             var odds = LadderText.Odds(rawOdds);
             var money = LadderText.Money(isMatched ? o.Matched : o.Remaining, false, w.Settings);
-            var used = DrawIn(ctx, odds, face, size, new Rect(pill.X + 5, pill.Y, pill.Width, pill.Height), fg);
+            var used = DrawIn(ctx, odds, face, size, new Rect(pill.X + 5, pill.Y, pill.Width, pill.Height), fg, -1);
             var mw = Measure(money, face, size);
             DrawIn(ctx, money, face, size, new Rect(r - mw - 2, pill.Y, mw + 2, pill.Height), fg, 1);
             if (!isMatched && o.CreatedAt is { } created)

@@ -214,9 +214,10 @@ public sealed class LadderTop : PaintedPart
             }
             else
             {
-                // Otherwise the market state: suspended, or the live badge while in play.
-                string phase = !b.IsOpen
-                    ? Loc.I.Pick("SUSPENSO", "SUSPENDIDO", "SUSPENDED", "SUSPENDOVANO")
+                // Otherwise the market state: closed, suspended, or the live badge while in play.
+                string phase = b.Status.Equals("closed", StringComparison.OrdinalIgnoreCase)
+                    ? Loc.I.Pick("FECHADO", "CERRADO", "CLOSED", "ZATVORENO")
+                    : !b.IsOpen ? Loc.I.Pick("SUSPENSO", "SUSPENDIDO", "SUSPENDED", "SUSPENDOVANO")
                     : b.InPlay ? Loc.I.LiveBadge : "";
                 if (phase.Length > 0)
                     DrawIn(ctx, phase, face, infoSize, scoreBox,

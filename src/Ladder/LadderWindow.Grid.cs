@@ -102,9 +102,15 @@ public sealed partial class LadderWindow
     {
         private readonly RunnerPane _p;
         private string? _armed;
+        private bool _scrolling;
+        /// <summary>A brush stroke under way: its side and the ticks passed, in order.</summary>
+        private (string Kind, List<int> Cells)? _stroke;
+        /// <summary>A header drag while the columns are being edited: an edge (width) or a column (order).</summary>
+        private (string Kind, int Index, double From, double At)? _columnDrag;
         public event Action<string>? Released;
 
         internal PriceGrid(RunnerPane pane) => _p = pane;
+        internal RunnerPane Pane => _p;
 
         protected override Size MeasureOverride(Size availableSize) => new(_p.Width, 0);
 
@@ -145,10 +151,15 @@ public sealed partial class LadderWindow
             _p.Centred = true;
         }
 
-        /// <summary>A press on the scrollbar: the high odds at the top of the track.</summary>
+        internal void BeginStroke(string kind, int idx) => _stroke = (kind, new List<int> { idx });
+
+        internal void BeginColumnDrag(string kind, int index, double x) => _columnDrag = (kind, index, x, x);
+
+        /// <summary>A press on the scrollbar, and the drag that follows it: the high odds at the top of the track.</summary>
         internal void ScrollTo(double y)
         {
             if (Owner is not { } w) return;
+            _scrolling = true;
             var s = w.CurrentLook;
             double f = Math.Clamp((y - HeaderH(s)) / Math.Max(1, Bounds.Height - HeaderH(s)), 0, 1);
             SetTop((int)Math.Round((Ticks.All.Length - 1) * (1 - f)) + Rows(s) / 2, s);
@@ -164,14 +175,55 @@ public sealed partial class LadderWindow
             InvalidateVisual();
         }
 
+        protected override void OnPointerMoved(PointerEventArgs e)
+        {
+            base.OnPointerMoved(e);
+            var pos = e.GetPosition(this);
+            if (_scrolling) ScrollTo(pos.Y);
+            else if (_columnDrag is { } d)
+            {
+                _columnDrag = d with { At = pos.X };
+                InvalidateVisual();
+            }
+            else if (_stroke is { } st && HoveredCell is { } cell && (cell.Back ? "b" : "l") == st.Kind) Stroke(st.Cells, cell.Index);
+        }
+
         protected override void OnPointerReleased(PointerReleasedEventArgs e)
         {
             base.OnPointerReleased(e);
             var armed = _armed;
             _armed = null;
+            _scrolling = false;
             var pos = e.GetPosition(this);
+            if (_stroke is { } st) Owner?.OnStroke(_p, st.Kind == "b", st.Cells);
+            if (_columnDrag is { } d && Owner is { } w) DropColumn(w.CurrentLook, d.Kind, d.Index, d.At - d.From, pos.X);
+            _stroke = null;
+            _columnDrag = null;
             // Só conta se o botão for largado na mesma célula em que foi premido.
             if (armed != null && Hits.FindLast(h => h.Rect.Contains(pos)).Id == armed) Released?.Invoke(armed);
+        }
+
+        /// <summary>
+        /// Ends a header drag: an edge gives its column the width dragged to (24 at least); a
+        /// column takes the place of the column it was dropped on (past the last one, the end).
+        /// Every ladder on the style follows.
+        /// </summary>
+        private static void DropColumn(LadderStyle s, string kind, int index, double dx, double x)
+        {
+            var shown = s.Visible;
+            if (index >= shown.Count) return;
+            var col = shown[index];
+            if (kind == "edge") s.Widths[col] = Math.Max(24, Math.Round(s.BaseWidth(col) + dx));
+            else
+            {
+                double right = 0;
+                int at = shown.Count;
+                for (int i = 0; i < shown.Count; i++)
+                    if (x < (right += s.Width(shown[i]))) { at = i; break; }
+                // Move põe a coluna antes da que está no lugar: para a direita, antes da seguinte.
+                s.Move(col, at > index ? at + 1 : at);
+            }
+            LadderStyle.RaiseChanged();
         }
 
         protected override void OnPointerExited(PointerEventArgs e)
@@ -209,12 +261,24 @@ public sealed partial class LadderWindow
                 xs[col] = (x, s.Width(col));
                 x += s.Width(col);
             }
+            int ci = 0;
             foreach (var (col, (cx, cw)) in xs)
             {
                 var cell = new Rect(cx, 0, cw - 1, hh - 1);
                 ctx.FillRectangle(Solid(c.HeaderBg), cell);
                 DrawIn(ctx, LadderText.ColumnLabel(col), headFace, s.HeaderFontSize, cell, c.HeaderText);
+                if (w.EditingColumns)
+                {
+                    // A editar: o cabeçalho arrasta a coluna, a borda direita a largura.
+                    var n = (ci++).ToString(CultureInfo.InvariantCulture);
+                    Hit("col:" + n, cell);
+                    Hit("edge:" + n, new Rect(cell.Right - 4, 0, 8, hh));
+                    ctx.DrawRectangle(null, new Pen(new SolidColorBrush(c.Active), 1), cell.Deflate(0.5));
+                    ctx.FillRectangle(new SolidColorBrush(c.Active), new Rect(cell.Right - 1, 0, 3, hh));
+                }
             }
+            if (_columnDrag is { } drag)
+                ctx.FillRectangle(new SolidColorBrush(c.Active), new Rect(Math.Clamp(drag.At, 0, width) - 1, 0, 2, Bounds.Height));
 
             var rb = _p.Runner;
             var none = new Dictionary<decimal, decimal>();
@@ -226,6 +290,12 @@ public sealed partial class LadderWindow
                 .GroupBy(o => o.Odds).ToDictionary(g => g.Key, g => g.Sum(o => o.Remaining));
             var myBacks = Mine(true);
             var myLays = Mine(false);
+            // Ao vivo, as minhas ordens ainda à espera do atraso mostram os segundos que faltam em vez do valor.
+            int fallback = (int)Math.Ceiling((w.Book?.InPlayDelayMs ?? 0) / 1000.0);
+            var waiting = _p.Mine.Where(o => o.IsUnmatched && o.DelayLeft(fallback) != null)
+                .GroupBy(o => (o.IsBack, o.Odds)).ToDictionary(g => g.Key, g => g.Max(o => o.DelayLeft(fallback)!.Value));
+            string MyLabel(bool back, decimal price, decimal amount) => waiting.TryGetValue((back, price), out var left)
+                ? left.ToString(CultureInfo.InvariantCulture) + "s" : LadderText.Money(amount, s.RoundAmounts, settings);
             var shown = Enumerable.Range(0, rows).Select(r => _p.Top - r)
                 .Where(i => i >= 0 && i < Ticks.All.Length).Select(i => Ticks.All[i]).ToList();
             decimal Most(Dictionary<decimal, decimal> d) => Math.Max(1m, shown.Select(pr => d.GetValueOrDefault(pr)).DefaultIfEmpty().Max());
@@ -272,7 +342,7 @@ public sealed partial class LadderWindow
                             var mine = (back ? myBacks : myLays).GetValueOrDefault(price);
                             if (mine > 0 && !xs.ContainsKey(back ? LadderColumn.MyBacks : LadderColumn.MyLays))
                             {
-                                var label = LadderText.Money(mine, s.RoundAmounts, settings);
+                                var label = MyLabel(back, price, mine);
                                 double tw = Math.Min(cell.Width / 2, Measure(label, face, size - 2) + 8);
                                 var chip = Hit((back ? "xb:" : "xl:") + at, back
                                     ? new Rect(cell.X + 1, cell.Y + 2, tw, cell.Height - 4)
@@ -289,7 +359,7 @@ public sealed partial class LadderWindow
                             ctx.FillRectangle(Solid(mine > 0 ? back ? c.MyBack : c.MyLay : c.GridBg), cell);
                             if (mine <= 0) break;
                             Hit((back ? "mb:" : "ml:") + at, cell);
-                            DrawIn(ctx, LadderText.Money(mine, s.RoundAmounts, settings), face, size, text, back ? c.MyBackText : c.MyLayText);
+                            DrawIn(ctx, MyLabel(back, price, mine), face, size, text, back ? c.MyBackText : c.MyLayText);
                             break;
                         }
                         case LadderColumn.Odds:

@@ -65,7 +65,9 @@ public sealed partial class LadderWindow
     /// </summary>
     private void Merge(IEnumerable<MmOffer> offers, bool full, bool sound)
     {
-        var here = offers.Where(o => o.MarketId == _marketId).ToList();
+        var all = offers.ToList();
+        if (full) _allOffers = all;
+        var here = all.Where(o => o.MarketId == _marketId).ToList();
         if (full)
             foreach (var gone in _offers.Keys.Except(here.Select(o => o.Id)).ToList()) _offers.Remove(gone);
         var news = new HashSet<OrderNews>();
@@ -74,6 +76,8 @@ public sealed partial class LadderWindow
             var was = _seen.TryGetValue(o.Id, out var seen) ? seen : ((decimal, decimal, string)?)null;
             if (NewsOf(was, o) is { } n) news.Add(n);
             _seen[o.Id] = (o.Matched, o.Remaining, o.Status);
+            // A contagem do atraso ao vivo parte de quando a ordem foi vista (ou enviada) a primeira vez.
+            if (o.IsPending) o.PendingSince ??= _offers.GetValueOrDefault(o.Id)?.PendingSince ?? DateTime.UtcNow;
             _offers[o.Id] = o;
         }
         if (sound && _primed && !IsPreview)
@@ -125,9 +129,16 @@ public sealed partial class LadderWindow
         var (kind, idx) = CellOf(id);
         switch (kind)
         {
+            case "col" or "edge": grid.BeginColumnDrag(kind, idx, pt.Position.X); break;
             case "b" or "l":
                 bool mass = Shortcuts.IsHeld(_profile, ShortcutAction.MassOrders, e.KeyModifiers, _held);
-                if (_profile.PlaceOnRelease)
+                // O pincel: cada célula do mesmo lado por onde o arrasto passa dá uma ordem, ao largar.
+                if (_profile.BrushWithoutKey || Shortcuts.IsHeld(_profile, ShortcutAction.OrderBrush, e.KeyModifiers, _held))
+                {
+                    grid.BeginStroke(kind, idx);
+                    if (!_profile.PlaceOnRelease) _ = PlaceAtAsync(p, kind == "b", idx, false, confirm: true);
+                }
+                else if (_profile.PlaceOnRelease)
                 {
                     grid.Arm(id);
                     _armedMass = mass;
@@ -146,26 +157,43 @@ public sealed partial class LadderWindow
         if (kind is "b" or "l") _ = PlaceAtAsync(p, kind == "b", idx, _armedMass, confirm: true);
     }
 
+    /// <summary>The end of a brush stroke: one order per cell passed, the pressed one already placed on press.</summary>
+    private void OnStroke(RunnerPane p, bool back, List<int> cells)
+    {
+        if (!_profile.PlaceOnRelease) cells = cells.Skip(1).ToList();
+        if (cells.Count > 0) _ = PlaceOrdersAsync(OrdersAt(p, back, cells), confirm: true);
+    }
+
     // --- placing ---
 
     /// <summary>
     /// An order at the clicked price with the pane's stake, converted by its type. With the
     /// mass-orders key held, one order per tick from the clicked price away from the market.
     /// </summary>
-    private Task PlaceAtAsync(RunnerPane p, bool back, int idx, bool mass, bool confirm)
+    private Task PlaceAtAsync(RunnerPane p, bool back, int idx, bool mass, bool confirm) =>
+        PlaceOrdersAsync(OrdersAt(p, back, MassTicks(back, idx, mass ? Math.Clamp(CurrentLook.MassTicks, 2, 10) : 1)), confirm);
+
+    /// <summary>The ticks of a mass order: the clicked one and the next ones away from the market, as far as the ladder goes.</summary>
+    internal static List<int> MassTicks(bool back, int idx, int count) =>
+        // Um back mais alto e um lay mais baixo ficam mais longe de casar.
+        Enumerable.Range(0, count).Select(k => idx + (back ? k : -k)).TakeWhile(at => at >= 0 && at < Ticks.All.Length).ToList();
+
+    /// <summary>
+    /// Adds to a brush stroke the cells from its last one to the one the pointer is over now,
+    /// those a fast drag jumped over included; a cell passed twice counts once.
+    /// </summary>
+    internal static void Stroke(List<int> cells, int to)
     {
-        int count = mass ? Math.Clamp(CurrentLook.MassTicks, 2, 10) : 1;
-        var orders = new List<(string Runner, bool Back, decimal Odds, decimal Stake)>();
-        for (int k = 0; k < count; k++)
+        int from = cells.Count > 0 ? cells[^1] : to;
+        for (int i = from; ; i += Math.Sign(to - from))
         {
-            // Um back mais alto e um lay mais baixo ficam mais longe de casar.
-            int at = idx + (back ? k : -k);
-            if (at < 0 || at >= Ticks.All.Length) break;
-            var odds = Ticks.All[at];
-            orders.Add((p.Id, back, odds, StakeAt(p.Type, back, ToAccount(p.Stake), odds)));
+            if (!cells.Contains(i)) cells.Add(i);
+            if (i == to) break;
         }
-        return PlaceOrdersAsync(orders, confirm);
     }
+
+    private List<(string Runner, bool Back, decimal Odds, decimal Stake)> OrdersAt(RunnerPane p, bool back, IEnumerable<int> ticks) =>
+        ticks.Select(at => (p.Id, back, Ticks.All[at], StakeAt(p.Type, back, ToAccount(p.Stake), Ticks.All[at]))).ToList();
 
     private async Task PlaceOrdersAsync(IReadOnlyList<(string Runner, bool Back, decimal Odds, decimal Stake)> orders, bool confirm)
     {
@@ -185,6 +213,7 @@ public sealed partial class LadderWindow
             if (!await Dialogs.Confirm(DialogOwner, place, string.Join("\n", orders.Select(Line)), place, Loc.I["Cancel"])) return;
         }
         List<PlaceResult> results;
+        var sent = DateTime.UtcNow;
         try
         {
             // keepInPlay desligado: o que está por casar não passa para o ao vivo.
@@ -198,7 +227,10 @@ public sealed partial class LadderWindow
             results = orders.Select(_ => new PlaceResult(false, null, ex.GetType().Name)).ToList();
         }
         foreach (var r in results.Where(r => r.Offer != null))
+        {
+            r.Offer!.PendingSince ??= sent;
             Merge(new[] { r.Offer! }, full: false, sound: r.Ok);
+        }
         if (results.FirstOrDefault(r => !r.Ok) is { } refused)
         {
             if (!IsPreview) SoundBoard.Play(_settings, OrderNews.Rejected);
@@ -229,7 +261,7 @@ public sealed partial class LadderWindow
     /// A click on my unmatched stakes at a price. With CancelNewestOnClick a click cancels the
     /// newest and the second click of a double click the rest; without it a click cancels all.
     /// </summary>
-    private Task CancelAtAsync(RunnerPane p, bool back, decimal price, int clicks)
+    internal Task CancelAtAsync(RunnerPane p, bool back, decimal price, int clicks)
     {
         // Reversed first, so among offers with no time the last one taken in counts as newest.
         var here = p.Mine.Where(o => o.IsUnmatched && o.IsBack == back && o.Odds == price)
@@ -243,7 +275,7 @@ public sealed partial class LadderWindow
     /// The order that levels a runner's own matched book at the price on offer now; in a
     /// two-runner market with CrossMatchBinary, a bet on the other runner when that locks in more.
     /// </summary>
-    private (string Runner, bool Back, decimal Odds, decimal Stake)? HedgeOrder(RunnerPane p)
+    internal (string Runner, bool Back, decimal Odds, decimal Stake)? HedgeOrder(RunnerPane p)
     {
         var diff = p.OwnWin - p.OwnLose;
         if (Math.Abs(diff) < 0.01m) return null;
@@ -285,7 +317,8 @@ public sealed partial class LadderWindow
     /// What closing every runner's matched book now would lock in. Each runner's own book only
     /// depends on whether it wins, so levelled books add up. With CountClosingFee the close is
     /// priced where it can be done (the best opposite price, paying the spread); without it, at
-    /// the last traded price.
+    /// the last traded price. The exchange gives no commission rate, so the spread is the one
+    /// fee a close pays that the pill can count.
     /// </summary>
     public decimal CashOutValue() => _panes.Sum(p =>
     {
@@ -395,6 +428,8 @@ public sealed partial class LadderWindow
             case ShortcutAction.PreviousPreset: StepPreset(focus, -1); break;
             case ShortcutAction.NextPreset: StepPreset(focus, 1); break;
             case ShortcutAction.Centre: CentreAll(); break;
+            case ShortcutAction.ColumnWidths: EditColumns(); break;
+            case ShortcutAction.Bankroll or ShortcutAction.PositionsPanel or ShortcutAction.PnlPanel: await TogglePanelAsync(action); break;
         }
         Repaint();
     }

@@ -544,6 +544,7 @@ public sealed partial class LadderWindow : Window
         menu.Items.Add(new Separator());
         Item(menu, Loc.I.Pick("Gráfico", "Gráfico", "Graph", "Grafikon"), ToggleGraph, GraphOn);
         Item(menu, Loc.I.Pick("Linha do jogo", "Línea del partido", "Match timeline", "Tok utakmice"), ToggleTimeline, TimelineOn);
+        ViewItems(menu);
         Item(menu, Loc.I.Pick("Centrar as ladders", "Centrar las ladders", "Centre the ladders", "Centriraj lestvice"), CentreAll);
         Item(menu, Loc.I.Pick("Fechar a posição (cash out)", "Cerrar la posición (cash out)", "Close the position (cash out)", "Zatvori poziciju (cash out)"), () => _ = CashOutAsync());
         Item(menu, Loc.I.Pick("Cancelar todas as por casar", "Cancelar todas las no casadas", "Cancel all unmatched", "Otkaži sve neuparene"),

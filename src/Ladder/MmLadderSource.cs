@@ -10,6 +10,8 @@ namespace CyraVan.App.Ladder;
 public sealed class MmLadderSource(MmClient client) : ILadderSource
 {
     public bool IsLive => true;
+    /// <summary>The session's client, for what the ladder asks the account itself (the bankroll panel).</summary>
+    public MmClient Client => client;
     /// <summary>
     /// Handlers attach to the client's own event, so removing one needs the same delegate instance
     /// that was added.

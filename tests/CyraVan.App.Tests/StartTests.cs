@@ -22,6 +22,7 @@ public class StartTests
     [AvaloniaFact]
     public void Main_window_in_demo_mode_lists_the_demo_catalogue()
     {
+        TestApp.FreshSettings();
         var main = new MainWindow();
         main.Show();
         var nav = Assert.IsType<NavigatorViewModel>(main.DataContext);

@@ -120,8 +120,7 @@ public sealed partial class LadderWindow
 
         /// <summary>The back or lay cell under the pointer, with its tick index.</summary>
         internal (bool Back, int Index)? HoveredCell =>
-            Hover is { Length: > 2 } h && h[1] == ':' && h[0] is 'b' or 'l'
-                ? (h[0] == 'b', int.Parse(h[2..], CultureInfo.InvariantCulture)) : null;
+            Hover is { } h && CellOf(h) is { Kind: "b" or "l" } cell ? (cell.Kind == "b", cell.Index) : null;
 
         internal void HoverCell(string id)
         {

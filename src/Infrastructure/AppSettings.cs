@@ -17,7 +17,7 @@ public static class AppPaths
     /// which combine it; otherwise they would see null and the type initializer would throw.
     /// </summary>
     public static string Root { get; } = Create(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CyraVan"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "CyraVan"));
     public static string Logs { get; } = Create(Path.Combine(Root, "logs"));
     public static string Sounds { get; } = Create(Path.Combine(Root, "sounds"));
     /// <summary>

@@ -20,7 +20,6 @@ public sealed partial class LadderWindow
     private List<MmOffer> _allOffers = new();
     private Flyout? _panel;
     private ShortcutAction? _panelShown;
-    internal bool PanelShown => _panel?.IsOpen == true;
 
     /// <summary>While on, the grid headers take drags: an edge sets a width, a header the order.</summary>
     public bool EditingColumns { get; private set; }

@@ -239,7 +239,7 @@ public partial class MainWindow : Window
             if (!trailing) runs.Add(new Run("  ·  ") { Foreground = muted });
         }
         Seg("WS", ws);
-        Seg("REST", rest);
+        Seg("REST", rest, trailing: !order.HasValue);
         // The order segment appears only once an order latency exists.
         if (order.HasValue) Seg(Loc.I.Pick("ORDEM", "ORDEN", "ORDER", "NALOG"), order, trailing: true);
         LatencyText.Inlines = runs;

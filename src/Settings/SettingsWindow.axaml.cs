@@ -536,7 +536,7 @@ namespace CyraVan.App.Settings
             // case the key is left unhandled so it reaches the field's own KeyDown handler, and
             // DecimalBox uses Esc to restore its value instead.
             // Com a lista de um combo aberta, o Esc é dela: fecha a lista, não a janela.
-            if (_capturing is not ShortcutAction action) { if (e.Key == Key.Escape && FocusManager?.GetFocusedElement() is not (TextBox or ComboBox { IsDropDownOpen: true })) { Cancel(); e.Handled = true; } return; }
+            if (_capturing is not ShortcutAction action) { if (e.Key == Key.Escape && FocusManager?.GetFocusedElement() is not (TextBox or ComboBox { IsDropDownOpen: true } or ComboBoxItem)) { Cancel(); e.Handled = true; } return; }
             // While a capture is listening, every key-down is marked handled, even the ones that
             // fall through to the return below. This keeps typed keys from reaching buttons or
             // text boxes in the window.

@@ -89,13 +89,13 @@ app.MapGet("/api/events", (HttpContext c) =>
     if (accounts.Session(c) is null) return Unauthorized();
     int offset = Math.Max(0, QInt(c, 0, "offset")), perPage = Math.Clamp(QInt(c, 20, "per-page", "perPage"), 1, 500);
     var ids = QIds(c, "ids");
-    bool prices = Q(c, "include-prices", "includePrices") == "true";
+    bool prices = Q(c, "include-prices") == "true";
     var now = DateTime.UtcNow;
     lock (Venue.Sync)
     {
         var all = venue.Events.Where(e => ids != null ? ids.Contains(e.Id) : !e.Closed && now < e.End).ToList();
         var page = all.Skip(offset).Take(perPage)
-            .Select(e => (JsonNode)venue.EventJson(e, now, false, null, prices, prices, QInt(c, 3, "price-depth", "priceDepth")));
+            .Select(e => (JsonNode)venue.EventJson(e, now, false, null, prices, prices, 3));
         return Json(new JsonObject { ["total"] = all.Count, ["offset"] = offset, ["perPage"] = perPage, ["events"] = new JsonArray([.. page]) });
     }
 }).RequireHost(Api);
@@ -106,8 +106,8 @@ app.MapGet("/api/events/{id:long}", (HttpContext c, long id) =>
     lock (Venue.Sync)
     {
         if (venue.Events.FirstOrDefault(e => e.Id == id) is not { } ev) return Results.Json(new { message = "Event not found." }, statusCode: 404);
-        bool prices = Q(c, "include-prices", "includePrices") != "false";
-        return Json(venue.EventJson(ev, DateTime.UtcNow, true, QIds(c, "marketIds", "market-ids"), true, prices, QInt(c, 3, "priceDepth", "price-depth")));
+        bool prices = Q(c, "include-prices") != "false";
+        return Json(venue.EventJson(ev, DateTime.UtcNow, true, QIds(c, "marketIds"), true, prices, QInt(c, 3, "priceDepth")));
     }
 }).RequireHost(Api);
 
@@ -124,18 +124,10 @@ IResult OffersJson(IEnumerable<Offer> offers, int status = 200, JsonObject? extr
 app.MapGet("/api/offers", (HttpContext c) =>
 {
     if (accounts.Session(c) is not { } u) return Unauthorized();
-    int offset = Math.Max(0, QInt(c, 0, "offset")), perPage = Math.Clamp(QInt(c, 20, "perPage", "per-page"), 1, 500);
+    int offset = Math.Max(0, QInt(c, 0, "offset")), perPage = Math.Clamp(QInt(c, 20, "perPage"), 1, 500);
     List<Offer> mine;
     lock (Venue.Sync) mine = venue.Offers.Where(o => o.UserId == u.Id && !o.Settled).OrderByDescending(o => o.Id).ToList();
     return OffersJson(mine.Skip(offset).Take(perPage), extra: new JsonObject { ["total"] = mine.Count, ["offset"] = offset, ["perPage"] = perPage });
-}).RequireHost(Api);
-
-app.MapGet("/api/offers/{id:long}", (HttpContext c, long id) =>
-{
-    if (accounts.Session(c) is not { } u) return Unauthorized();
-    lock (Venue.Sync)
-        return venue.Offers.FirstOrDefault(o => o.Id == id && o.UserId == u.Id) is { } o
-            ? Json(venue.OfferJson(o)) : Results.Json(new { message = "Offer not found." }, statusCode: 404);
 }).RequireHost(Api);
 
 app.MapPost("/api/offers", async (HttpContext c) =>
@@ -150,13 +142,9 @@ app.MapPost("/api/offers", async (HttpContext c) =>
 app.MapDelete("/api/offers", (HttpContext c) =>
 {
     if (accounts.Session(c) is not { } u) return Unauthorized();
-    var ids = QIds(c, "offerIds", "offer-ids");
-    var markets = QIds(c, "marketIds", "market-ids");
-    return OffersJson(venue.Cancel(u, o => (ids == null || ids.Contains(o.Id)) && (markets == null || markets.Contains(o.Mk?.Id ?? 0))));
+    var ids = QIds(c, "offerIds");
+    return OffersJson(venue.Cancel(u, o => ids == null || ids.Contains(o.Id)));
 }).RequireHost(Api);
-
-app.MapDelete("/api/offers/{id:long}", (HttpContext c, long id) =>
-    accounts.Session(c) is { } u ? OffersJson(venue.Cancel(u, o => o.Id == id)) : Unauthorized()).RequireHost(Api);
 
 // WebSocket: "h" answers "hb"; each change of one of the user's offers is pushed as {"offers":[...]}.
 var sockets = new ConcurrentDictionary<Channel<string>, long>();

@@ -1,6 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.VisualTree;
 using CyraVan.App.Ladder;
 using CyraVan.App.Provider.Mm;
 using Xunit;
@@ -95,11 +97,14 @@ public class LadderKeysTests
         await TestApp.Until(() => !arsenal.Mine.Any(o => o.IsUnmatched));
         Assert.DoesNotContain(arsenal.Mine, o => o.IsUnmatched);
         Assert.Single(draw.Mine, o => o.IsUnmatched);
+        // The positions panel lists the market, which is unhedged; the key again hides it.
+        bool Shown() => w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Arsenal v Liverpool - Match Odds");
         w.KeyPress(Key.F8, RawInputModifiers.None, PhysicalKey.F8, null);
-        await TestApp.Until(() => w.PanelShown);
+        await TestApp.Until(Shown);
+        Assert.Contains(w.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith(Text.Loc.I.Pick("sem hedge ", "sin hedge ", "unhedged ", "bez hedža ")) == true);
         w.KeyPress(Key.F8, RawInputModifiers.None, PhysicalKey.F8, null);
-        await TestApp.Until(() => !w.PanelShown);
-        Assert.False(w.PanelShown);
+        await TestApp.Until(() => !Shown());
+        Assert.False(Shown());
         w.Close();
     }
 }

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -38,16 +39,26 @@ public partial class MainWindow : Avalonia.Controls.Window
             // The title band sizes to its content and the status line gets the remaining height.
             content.RowDefinitions = new RowDefinitions("Auto,*");
 
-            // Title band: event title and market count
+            // Title band: star, event title and market count
             var titleBand = new Grid();
             content.Children.Add(titleBand);
-            // The market count keeps its natural width and the title takes what is left, trimming
-            // with an ellipsis.
-            titleBand.ColumnDefinitions = new ColumnDefinitions("*,Auto");
+            // The star and the market count keep their natural width and the title takes what is
+            // left, trimming with an ellipsis.
+            titleBand.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
             BindPath(titleBand, Layoutable.HeightProperty, "TitleBandHeight");
+
+            var star = new ToggleButton();
+            titleBand.Children.Add(star);
+            star.Classes.Add("star");
+            star.Margin = new Thickness(-3, 0, 4, 0);
+            star.VerticalAlignment = VerticalAlignment.Center;
+            // TwoWay, so a click on the star writes IsFavorite back to the row.
+            star.Bind(ToggleButton.IsCheckedProperty, new ReflectionBinding("IsFavorite") { Mode = BindingMode.TwoWay });
+            BindPath(star, ToolTip.TipProperty, "StarTip");
 
             var title = new TextBlock();
             titleBand.Children.Add(title);
+            Grid.SetColumn(title, 1);
             BindPath(title, TextBlock.TextProperty, "Title");
             BindResource(title, TextBlock.FontFamilyProperty, "Bp.Z.tree.Font");
             BindResource(title, TextBlock.FontSizeProperty, "Bp.Z.tree.Size");
@@ -57,7 +68,7 @@ public partial class MainWindow : Avalonia.Controls.Window
 
             var markets = new TextBlock();
             titleBand.Children.Add(markets);
-            Grid.SetColumn(markets, 1);
+            Grid.SetColumn(markets, 2);
             BindPath(markets, TextBlock.TextProperty, "MarketsText");
             markets.FontSize = 12.5;
             markets.FontWeight = FontWeight.SemiBold;

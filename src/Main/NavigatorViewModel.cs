@@ -159,6 +159,8 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
             _liveOnly = last.LiveOnly;
             if (Enum.TryParse(last.Day, out DayFilter savedDay))
                 _day = savedDay;
+            if (Enum.TryParse(last.Tab, out NavTab savedTab))
+                _tab = savedTab;
             _lastSport = last.Sport;               // applied once the sport list is loaded
             // _lastSport stays set here as well, and OnCatalogChanged applies it again on the
             // first change that carries it.
@@ -253,9 +255,15 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
     public bool IsFailed => _catalog.State == CatalogState.Failed && _catalog.Events.Count == 0;
     public bool IsEmpty => !IsLoading && !IsFailed && _tabEvents.Count == 0;
 
-    /// <summary>An empty result attributes itself: the favourites filter says nothing is in the
-    /// favourites, the live filter that nothing is live.</summary>
-    public string EmptyText => _favOnly ? Loc.I.NoLeagues : _liveOnly ? Loc.I.NoLive : Loc.I.NoEvents;
+    /// <summary>An empty result attributes itself: a tab says what it lists, the favourites filter
+    /// that nothing is in the favourites, the live filter that nothing is live.</summary>
+    public string EmptyText => _tab switch
+    {
+        NavTab.Games => Loc.I.NoGames,
+        NavTab.Leagues => Loc.I.NoLeagues,
+        NavTab.Live => Loc.I.NoLive,
+        _ => _favOnly ? Loc.I.NoLeagues : _liveOnly ? Loc.I.NoLive : Loc.I.NoEvents,
+    };
 
     // Keyed by index so a RadioButton tab bar can bind its state directly.
     public int TabIndex => (int)_tab;
@@ -358,6 +366,7 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
         // one about to be chosen (just opening and closing must not erase the stored choice)
         _settings.NavigatorLast = new NavigatorState
         {
+            Tab = _tab.ToString(),
             FavoritesOnly = _favOnly,
             LiveOnly = _liveOnly,
             Day = _day.ToString(),
@@ -514,10 +523,20 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
             };
         }
 
+        // Games: the starred games and those with a starred market; Leagues: the games of the
+        // starred leagues; Live: the live games; Markets: all.
+        bool OnTab(EventInfo e) => _tab switch
+        {
+            NavTab.Games => _favEvents.Contains(e.Id) || e.Markets.Any(IsFavoriteMarket),
+            NavTab.Leagues => _favLeagues.Contains(e.CompetitionId),
+            NavTab.Live => e.IsLive,
+            _ => true,
+        };
+
         // tab filter
         _tabEvents =
         [
-            .. SortEvents(_catalog.Events.Where(e => M(e))
+            .. SortEvents(_catalog.Events.Where(e => M(e) && OnTab(e))
                 .Where(e => e.SportId == _selectedSport && OnDay(e) && (!_liveOnly || e.IsLive)
                                   && (!_favOnly || _favLeagues.Contains(e.CompetitionId)))),
         ];
@@ -878,13 +897,13 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>The shared tail of the three favourite toggles: persist and, in favourites-only
-    /// mode, rebuild.</summary>
+    /// mode or on a tab of starred games or leagues, rebuild.</summary>
     private void SavedFavorite(string key, bool on)
     {
         _settings.Save();
         Log.Info("NAV", "favorito " + (on ? "+" : "-") + " " + key);
         // Posted, so the rebuild runs after the current star handler returns.
-        if (_favOnly) Dispatcher.UIThread.Post(Rebuild);
+        if (_favOnly || _tab is NavTab.Games or NavTab.Leagues) Dispatcher.UIThread.Post(Rebuild);
     }
 
     // ---- screenshot support ----

@@ -1,4 +1,7 @@
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CyraVan.App.Main;
 using Xunit;
 
@@ -7,15 +10,20 @@ namespace CyraVan.App.Tests;
 /// The navigator over the demo catalogue, through the real main window.
 public class NavigatorTests
 {
-    static NavigatorViewModel Open()
+    static NavigatorViewModel Open() => Open(out _);
+
+    static NavigatorViewModel Open(out MainWindow main)
     {
         TestApp.FreshSettings();
-        var main = new MainWindow();
+        main = new MainWindow();
         main.Show();
         return (NavigatorViewModel)main.DataContext!;
     }
 
     static IEnumerable<string> Events(NavigatorViewModel nav) => nav.Rows.OfType<EventRow>().Select(r => r.Info.Name);
+
+    /// The games the grid view shows, one card each.
+    static IEnumerable<string> Cards(NavigatorViewModel nav) => nav.CardRows.SelectMany(r => r.Cards).Select(c => c.Info.Name);
 
     [AvaloniaFact]
     public void Day_chip_keeps_the_countries_with_games_that_day()
@@ -70,14 +78,39 @@ public class NavigatorTests
     }
 
     [AvaloniaFact]
+    public void Tabs_list_the_starred_games_the_starred_leagues_and_the_live_games()
+    {
+        var nav = Open(out var main);
+        nav.SelectTabCommand.Execute("Games");
+        Assert.True(nav.IsEmpty);
+        Assert.Equal(Text.Loc.I.NoGames, nav.EmptyText);
+        nav.SelectTabCommand.Execute("Markets");
+        nav.SearchText = "Arsenal";
+        Dispatcher.UIThread.RunJobs();
+        // The star on the game's row in the tree, as a click sets it.
+        main.GetVisualDescendants().OfType<ToggleButton>().Single(t => t.DataContext is EventRow).IsChecked = true;
+        nav.SearchText = "";
+        nav.IsGridView = true;
+        nav.CardRows.SelectMany(r => r.Cards).First(c => c.Info.CompetitionId == "pt1").IsFavorite = true;
+        nav.SelectTabCommand.Execute("Games");
+        Assert.Equal(new[] { "Arsenal v Liverpool" }, Cards(nav));
+        nav.SelectTabCommand.Execute("Leagues");
+        Assert.Equal(new[] { "SL Benfica v SC Braga", "Sporting CP v FC Porto" }, Cards(nav).Order());
+        nav.SelectTabCommand.Execute("Live");
+        Assert.Equal(new[] { "Sporting CP v FC Porto", "Crvena Zvezda v Partizan" }.Order(), Cards(nav).Order());
+    }
+
+    [AvaloniaFact]
     public void State_saved_on_close_is_restored_on_the_next_start()
     {
-        var nav = Open();
+        var nav = Open(out var main);
         nav.FilterLiveOnly = true;
         nav.SelectDayCommand.Execute("Today");
-        nav.SaveState();
+        nav.SelectTabCommand.Execute("Leagues");
+        main.Close();
         var again = (NavigatorViewModel)new MainWindow().DataContext!;
         Assert.True(again.FilterLiveOnly);
         Assert.True(again.DayChips.Single(c => c.Key == "Today").IsSelected);
+        Assert.True(again.IsTabLeagues);
     }
 }

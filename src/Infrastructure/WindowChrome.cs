@@ -132,15 +132,16 @@ public static class WindowChrome
                 case WindowEdge.East or WindowEdge.SouthEast or WindowEdge.NorthEast:
                     wid = Math.Max(_w.MinWidth, _size.Width + dx); break;
                 case WindowEdge.West or WindowEdge.SouthWest or WindowEdge.NorthWest:
-                    // Once the width reaches MinWidth, x stops shifting as well.
-                    wid = Math.Max(_w.MinWidth, _size.Width - dx); x = _pos.X + (_size.Width - wid); break;
+                    // Once the width reaches MinWidth, x stops shifting as well. The position is in
+                    // screen pixels, so the change in DIPs is scaled back: 20 at scale 1.5 moves x by 30.
+                    wid = Math.Max(_w.MinWidth, _size.Width - dx); x = _pos.X + (_size.Width - wid) * _scale; break;
             }
             switch (_edge)
             {
                 case WindowEdge.South or WindowEdge.SouthEast or WindowEdge.SouthWest:
                     hei = Math.Max(_w.MinHeight, _size.Height + dy); break;
                 case WindowEdge.North or WindowEdge.NorthEast or WindowEdge.NorthWest:
-                    hei = Math.Max(_w.MinHeight, _size.Height - dy); y = _pos.Y + (_size.Height - hei); break;
+                    hei = Math.Max(_w.MinHeight, _size.Height - dy); y = _pos.Y + (_size.Height - hei) * _scale; break;
             }
             _w.Position = new Avalonia.PixelPoint((int)Math.Round(x), (int)Math.Round(y));
             _w.Width = wid;

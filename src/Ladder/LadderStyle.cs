@@ -193,7 +193,7 @@ namespace CyraVan.App.Ladder
         /// Back holds backs unless inverted; with InvertedBackLay every other column, Lay included,
         /// does.
         /// </summary>
-        public bool HeaderHoldsBacks(LadderColumn col) => (col == LadderColumn.Back) == InvertedBackLay;
+        public bool HeaderHoldsBacks(LadderColumn col) => (col == LadderColumn.Back) != InvertedBackLay;
 
         /// <summary>
         /// Static, so one raise reaches every listener whichever style changed; handlers stay

@@ -135,7 +135,7 @@ public sealed class LadderTop : PaintedPart
         // info row.
         var cashRect = Hit("cashout", new Rect(10, infoBox.Y + (infoBox.Height - 20) / 2,
             Math.Max(60, Measure(pill, face, infoSize) + 20), 20));
-        Color fill = cashOut > 0 ? c.CashoutWin : cashOut < 0 ? c.CashoutLose : c.CashoutEven;
+        Color fill = LadderText.Shade(cashOut, settings, c.CashoutWin, c.CashoutLose, c.CashoutEven);
         if (Hover == "cashout") fill = LadderText.Blend(fill, Colors.Black, 0.08);
         Round(ctx, cashRect, 6, fill);
         DrawIn(ctx, pill, face, infoSize, cashRect, c.PillText);

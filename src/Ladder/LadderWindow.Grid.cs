@@ -281,8 +281,8 @@ public sealed partial class LadderWindow
 
             var rb = _p.Runner;
             var none = new Dictionary<decimal, decimal>();
-            // Each column shows the side HeaderHoldsBacks gives it: the runner's lay book holds the backs waiting.
-            Dictionary<decimal, decimal> Depth(LadderColumn col) => rb == null ? none : s.HeaderHoldsBacks(col) ? rb.Lay : rb.Back;
+            // Each column shows the side HeaderHoldsBacks gives it: a column that holds backs shows the runner's back book.
+            Dictionary<decimal, decimal> Depth(LadderColumn col) => rb == null ? none : s.HeaderHoldsBacks(col) ? rb.Back : rb.Lay;
             var backDepth = Depth(LadderColumn.Back);
             var layDepth = Depth(LadderColumn.Lay);
             Dictionary<decimal, decimal> Mine(bool back) => _p.Mine.Where(o => o.IsUnmatched && o.IsBack == back)

@@ -95,10 +95,10 @@ public static class Shortcuts
     {
         var g = GestureOf(p, a);
         if (g.Length == 0) return false;
-        // Splitting "Ctrl++" with empty entries removed leaves only "Ctrl", so the next line puts
-        // the '+' key back.
+        // Splitting "Ctrl++" with empty entries removed leaves only "Ctrl", and "+" leaves nothing,
+        // so the next line puts the '+' key back.
         var parts = g.Split('+', System.StringSplitOptions.RemoveEmptyEntries).ToList();
-        if (g.EndsWith("++", System.StringComparison.Ordinal)) parts.Add("+");
+        if (g.EndsWith('+')) parts.Add("+");
         // Each Remove takes out one occurrence, so whatever is left is the non-modifier key.
         bool ctrl = parts.Remove("Ctrl"), alt = parts.Remove("Alt"), shift = parts.Remove("Shift"), cmd = parts.Remove("Cmd");
         if (mods.HasFlag(KeyModifiers.Control) != ctrl || mods.HasFlag(KeyModifiers.Alt) != alt

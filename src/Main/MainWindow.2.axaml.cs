@@ -55,8 +55,8 @@ public partial class MainWindow : Window
         string? typed = await Settings.Dialogs.Prompt(this, title,
             Loc.I.Pick("Nome da mesa:", "Nombre de la mesa:", "Table name:", "Ime stola:"), suggested);
         string? name = typed;
+        name = name?.Trim();
         if (string.IsNullOrEmpty(name)) return;
-        name = name.Trim();
         if (name.Length > 40) name = name[..40];
 
         // Matching ignores case in the current culture, so "mesa 1" replaces "Mesa 1".

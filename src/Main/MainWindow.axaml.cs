@@ -129,8 +129,8 @@ public partial class MainWindow : Window
             // save the navigator's state before disposing it
             navigator.SaveState();
             navigator.Dispose();
-            // On sign-out the catalog and ladder sources are left undisposed and only SignedOut is
-            // raised; on any other close they are disposed with the window.
+            // The navigator has disposed the catalog just above, on sign-out too; on any other close
+            // the sources are also disposed here with the window.
             if (!_signingOut)
             {
                 (catalog as IDisposable)?.Dispose();

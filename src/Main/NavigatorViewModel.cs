@@ -122,7 +122,7 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
     private string _catalogSignature;
 
     // The last persisted sport — applied once the catalogue carries the sport list that holds it,
-    // then cleared.
+    // then cleared; a sport picked before then clears it too.
     private string _lastSport;
 
     public NavigatorViewModel(ICatalog catalog, AppSettings settings)
@@ -174,7 +174,7 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
         NavRow.Density = DensityOf(settings.RowDensity);
 
         SelectDayCommand = new RelayCommand(p => { if (Enum.TryParse(p as string, out DayFilter d)) { _day = d; Rebuild(); } });
-        SelectSportCommand = new RelayCommand(p => { if (p is string s) { _selectedSport = s; IsSportChipsExpanded = false; Rebuild(); } });
+        SelectSportCommand = new RelayCommand(p => { if (p is string s) { _selectedSport = s; _lastSport = null; IsSportChipsExpanded = false; Rebuild(); } });
         SelectTabCommand = new RelayCommand(p => { if (Enum.TryParse(p as string, out NavTab t)) { _tab = t; Rebuild(); } });
         ToggleSportChipsCommand = new RelayCommand(_ => IsSportChipsExpanded = !IsSportChipsExpanded);
         SetViewCommand = new RelayCommand(p => IsGridView = p as string == "grid");
@@ -370,7 +370,7 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
             FavoritesOnly = _favOnly,
             LiveOnly = _liveOnly,
             Day = _day.ToString(),
-            Sport = _selectedSport ?? _lastSport,
+            Sport = _lastSport ?? _selectedSport,
             Open = [.. _open],
             Closed = [.. _closed],
             OpenCards = [.. _openCards],

@@ -158,6 +158,8 @@ public class LadderTradingTests
         TestApp.FreshSettings();
         var w = await Open(new DemoLadderSource());
         var draw = Panes(w)[1];
+        // In the default layout the Back column holds the backs.
+        Assert.True(w.CurrentLook.HeaderHoldsBacks(LadderColumn.Back));
         draw.SetStake(4);
         int at = Ticks.IndexOf(3.6m);
         // Placed on release, in the cell it was pressed in.

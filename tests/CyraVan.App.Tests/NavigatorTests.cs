@@ -1,4 +1,9 @@
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -98,6 +103,28 @@ public class NavigatorTests
         Assert.Equal(new[] { "SL Benfica v SC Braga", "Sporting CP v FC Porto" }, Cards(nav).Order());
         nav.SelectTabCommand.Execute("Live");
         Assert.Equal(new[] { "Sporting CP v FC Porto", "Crvena Zvezda v Partizan" }.Order(), Cards(nav).Order());
+    }
+
+    [AvaloniaFact]
+    public void Tree_guides_still_draw_their_row_after_leaving_and_rejoining_the_window()
+    {
+        var row = Open().Rows.OfType<CountryRow>().First();
+        var guides = new TreeGuides { DataContext = row, FolderBrush = Brushes.White, Width = 40, Height = 30 };
+        var host = new Window { Content = guides };
+        host.Show();
+        // Taken out and put back with the same row: no DataContext change comes.
+        host.Content = null;
+        host.Content = guides;
+        host.UpdateLayout();
+        using var bitmap = new RenderTargetBitmap(new PixelSize(40, 30));
+        bitmap.Render(guides);
+        var pixels = new byte[40 * 30 * 4];
+        var pinned = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+        bitmap.CopyPixels(new PixelRect(0, 0, 40, 30), pinned.AddrOfPinnedObject(), pixels.Length, 40 * 4);
+        pinned.Free();
+        // The country's folder marker is drawn.
+        Assert.Contains(pixels, b => b != 0);
+        host.Close();
     }
 
     [AvaloniaFact]

@@ -58,11 +58,13 @@ public sealed class MmLatencyProbe : IDisposable
 
     private async Task WsLoopAsync(CancellationToken ct)
     {
-        // The wait doubles after each drop and is capped at 60 s: 2, 4, 8, 16, 32, 60, 60 s.
+        // The wait doubles with each drop in a row and is capped at 60 s: 2, 4, 8, 16, 32, 60, 60 s.
         var backoff = 2000;
         while (!ct.IsCancellationRequested)
         {
             var stop = await RunSocketAsync(ct).ConfigureAwait(false);
+            // A drop after a connection that came up starts the waits again from 2 s.
+            if (Latency.WsConnected) backoff = 2000;
             Latency.WsConnected = false;
             if (ct.IsCancellationRequested) return;
             Latency.WsState = Loc("caiu", "se cayó", "dropped", "prekinut") + ": " + stop;

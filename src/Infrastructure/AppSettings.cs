@@ -289,7 +289,7 @@ public sealed class AppSettings : IProfile
     /// <summary>Fechar a principal fecha também as janelas abertas a partir das opções.</summary>
     public bool CloseTreeWithMain { get; set; } = true;
     /// <summary>Janelas a abrir a partir das opções (papel e id).</summary>
-    public List<CyraVan.App.Tree.WindowSettings_> Windows { get; set; } = new();
+    public List<CyraVan.App.Tree.WindowSettings> Windows { get; set; } = new();
     public int TreeFontSize { get; set; } = 13;
     public string RowDensity { get; set; } = "normal";            // compact | normal | comfortable
 

@@ -10,9 +10,9 @@ namespace CyraVan.App.Main;
 
 public partial class MainWindow : Avalonia.Controls.Window
 {
-    private partial class XamlClosure_1
+    private partial class EventRowBuilder
     {
-        public static object Build_11(System.IServiceProvider serviceProvider)
+        public static object Build(System.IServiceProvider serviceProvider)
         {
             var row = new Panel();
             BindPath(row, Layoutable.HeightProperty, "RowHeight");

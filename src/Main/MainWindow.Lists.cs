@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         TreeList.Template = ItemsScrollTemplate;
         TreeList.ItemTemplate = new FuncDataTemplate<NavRow>((row, _) => row switch
         {
-            EventRow => (Control)XamlClosure_1.Build_11(null!),
+            EventRow => (Control)EventRowBuilder.Build(null!),
             CountryRow => ((IDataTemplate)Resources["TreeRowTemplate"]!).Build(row),
             LeagueRow => ((IDataTemplate)Resources["FavoriteRowTemplate"]!).Build(row),
             _ => NavRowTemplate.Build(row),

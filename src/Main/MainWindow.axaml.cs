@@ -146,7 +146,7 @@ public partial class MainWindow : Window
             if (session?.Client == null) app.Shutdown(); else if (!app.Tree.IsOpen)
             {
                 var w = app.Settings.Windows.FirstOrDefault(x => x.Role == WindowRole.LoggedOut);
-                if (w != null) app.Tree.OpenFromSettings(new WindowSettings_ { Role = WindowRole.LoggedOut, Id = w.Id }, 0, 0, 1, session?.DisplayName ?? "", session, app);
+                if (w != null) app.Tree.OpenFromSettings(new WindowSettings { Role = WindowRole.LoggedOut, Id = w.Id }, 0, 0, 1, session?.DisplayName ?? "", session, app);
             }
         };
     }

@@ -9,7 +9,7 @@ namespace CyraVan.App.Tree;
 public enum WindowRole { LoggedOut }
 
 /// <summary>A window kept in the settings: its role and id.</summary>
-public sealed class WindowSettings_
+public sealed class WindowSettings
 {
     public WindowRole Role { get; set; }
     public string Id { get; set; } = "";
@@ -24,7 +24,7 @@ public sealed class WindowTree
     public bool IsOpen => _windows.Count > 0;
 
     /// <summary>Opens the window the settings describe at (left, top); the login for <see cref="WindowRole.LoggedOut"/>.</summary>
-    public void OpenFromSettings(WindowSettings_ s, int left, int top, int count, string displayName, MmSession? session, App app)
+    public void OpenFromSettings(WindowSettings s, int left, int top, int count, string displayName, MmSession? session, App app)
     {
         if (s.Role != WindowRole.LoggedOut) return;
         for (var i = 0; i < count; i++)

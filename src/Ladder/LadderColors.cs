@@ -277,7 +277,7 @@ public sealed class LadderColors
 
     /// As cores que o utilizador troca, com o nome do campo e o texto em portugues,
     /// espanhol, ingles e servio.
-    public static readonly (string name, string pt, string es, string en, string sl)[] Editable =
+    public static readonly (string name, string pt, string es, string en, string sr)[] Editable =
     {
         ("Back", "Back", "Back", "Back", "Back"),
         ("Lay", "Lay", "Lay", "Lay", "Lay"),
@@ -327,7 +327,7 @@ public sealed class LadderColors
     };
 
     /// As cores do gráfico, à parte das da ladder.
-    public static readonly (string name, string pt, string es, string en, string sl)[] EditableGraph =
+    public static readonly (string name, string pt, string es, string en, string sr)[] EditableGraph =
     {
         ("GraphBg", "Fundo", "Fondo", "Background", "Pozadina"),
         ("GraphLine", "Linha das odds", "Línea de cuotas", "Odds line", "Linija kvota"),

@@ -239,7 +239,7 @@ namespace CyraVan.App.Ladder
         /// <summary>
         /// Ids are the keys WeightOf and SetWeight take.
         /// </summary>
-        public static readonly (string Id, string Etiqueta, string Español, string English, string Slovenščina)[] WeightSections =
+        public static readonly (string Id, string Pt, string Es, string En, string Sr)[] WeightSections =
         {
             ("Title", "Título da janela", "Título de la ventana", "Window title", "Naslov prozora"),
             ("Info", "Linha do cash out e negociado", "Línea del cash out y negociado", "Cash out and matched line", "Red cash out i promet"),

@@ -118,9 +118,9 @@ public static class Dialogs
 
         if (extra is { } pair)
         {
-            var flag = Btn(pair.Text, false);
-            flag.HorizontalAlignment = HorizontalAlignment.Left;
-            flag.Click += async (_, _) =>
+            var extraButton = Btn(pair.Text, false);
+            extraButton.HorizontalAlignment = HorizontalAlignment.Left;
+            extraButton.Click += async (_, _) =>
             {
                 var chosen = await pair.Action();
 
@@ -131,7 +131,7 @@ public static class Dialogs
                 }
             };
 
-            buttons.Children.Add(flag);
+            buttons.Children.Add(extraButton);
         }
 
         var ok = Btn("OK", true);
@@ -286,21 +286,21 @@ public static class Dialogs
             return flow;
         }
 
-        var grid = new StackPanel { Spacing = 10 };
-        grid.Children.Add(Swatches(Palette));
+        var body = new StackPanel { Spacing = 10 };
+        body.Children.Add(Swatches(Palette));
 
         if (recent.Count > 0)
         {
-            grid.Children.Add(Res(new TextBlock { Text = Loc.I.Pick("Recentes", "Recientes", "Recent", "Skorašnje"), FontSize = 12 },
+            body.Children.Add(Res(new TextBlock { Text = Loc.I.Pick("Recentes", "Recientes", "Recent", "Skorašnje"), FontSize = 12 },
                 TextBlock.ForegroundProperty, "Bp.Muted"));
 
-            grid.Children.Add(Swatches(recent));
+            body.Children.Add(Swatches(recent));
         }
 
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         row.Children.Add(preview);
         row.Children.Add(hex);
-        grid.Children.Add(row);
+        body.Children.Add(row);
 
         var opacity = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
 
@@ -309,7 +309,7 @@ public static class Dialogs
 
         opacity.Children.Add(alpha);
         opacity.Children.Add(alphaText);
-        grid.Children.Add(opacity);
+        body.Children.Add(opacity);
 
         hex.TextChanged += (_, _) =>
         {
@@ -349,7 +349,7 @@ public static class Dialogs
         // Fills the preview, hex box, slider and percentage label before the window is shown.
         Apply(current);
 
-        var w = Shell(title, grid, out var buttons, 420);
+        var w = Shell(title, body, out var buttons, 420);
         string? result = null;
 
         var ok = Btn("OK", true);

@@ -324,12 +324,11 @@ namespace CyraVan.App.Settings
             // Odds is left out, so this list can never hide the price column.
             foreach (var c in LadderStyle.DefaultColumns.Where(c => c != LadderColumn.Odds))
             {
-                var column = c;
-                Toggle(LadderPreview.ColumnName(c), () => !style.Hidden.Contains(column), v =>
+                Toggle(LadderPreview.ColumnName(c), () => !style.Hidden.Contains(c), v =>
                 {
                     // A column is added to Hidden only when it is missing, so repeated clicks
                     // leave no duplicates.
-                    if (v) style.Hidden.Remove(column); else if (!style.Hidden.Contains(column)) style.Hidden.Add(column);
+                    if (v) style.Hidden.Remove(c); else if (!style.Hidden.Contains(c)) style.Hidden.Add(c);
                 });
             }
             ActionButton(P("Repor as colunas", "Restablecer columnas", "Reset columns", "Vrati kolone"), () =>
@@ -364,19 +363,18 @@ namespace CyraVan.App.Settings
             var types = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             foreach (StakeType type in Enum.GetValues<StakeType>())
             {
-                var stakeType = type;
                 // A chip is filled only for the active stake type.
                 var chip = StakeChip(type, colors, style.StakeType == type);
                 ToolTip.SetTip(chip, StakeTypeName(type));
                 chip.Click += (_, _) =>
                 {
-                    style.StakeType = stakeType;
+                    style.StakeType = type;
                     // Clicking a stake-type chip repaints every sibling chip. Only the chosen one
                     // is filled; the others become transparent with a coloured border and coloured
                     // text.
                     foreach (var c in types.Children.OfType<Button>())
                         if (c.Tag is StakeType x)
-                            PaintChip(c, x switch { StakeType.L => colors.StakeL, StakeType.P => colors.StakeP, StakeType.M => colors.StakeM, _ => colors.StakeS }, x == stakeType);
+                            PaintChip(c, x switch { StakeType.L => colors.StakeL, StakeType.P => colors.StakeP, StakeType.M => colors.StakeM, _ => colors.StakeS }, x == type);
                     Changed();
                 };
                 // The Tag holds the type so the repaint loop can find each chip's colour.
@@ -584,9 +582,8 @@ namespace CyraVan.App.Settings
                    "Zvuci se puštaju za MOJE naloge. Uvezite .wav ili .mp3 za svoje."));
 
             Section(P("Por acontecimento", "Por evento", "Per event", "Po događaju"));
-            foreach (var oe in SoundBoard.Events)
+            foreach (var ev in SoundBoard.Events)
             {
-                var ev = oe;
                 var choices = new List<string>();
                 choices.Add("");        // em silêncio
                 choices.AddRange(SoundBoard.Builtins.Select(b => "builtin:" + b));
@@ -648,8 +645,7 @@ namespace CyraVan.App.Settings
 
         private async Task<string> ImportSoundAsync()
         {
-            IStorageProvider storage = StorageProvider;
-            var files = await storage.OpenFilePickerAsync(new FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = P("Importar som", "Importar sonido", "Import sound", "Uvezi zvuk"),
                 AllowMultiple = false,
@@ -690,19 +686,18 @@ namespace CyraVan.App.Settings
                    "Profil čuva izgled i ponašanje lestvice. Nikada naloge ni ključeve."));
             foreach (string name in _settings.Profiles.Select(p => p.Name).Prepend(MainProfileName).ToList())
             {
-                string n = name;
-                bool main = n == MainProfileName;
-                bool editing = ProfileName(_target) == n;
+                bool main = name == MainProfileName;
+                bool editing = ProfileName(_target) == name;
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
                 // Rows are matched to profiles by name; an unknown name falls back to the main
                 // settings.
-                if (!editing) row.Children.Add(SmallButton(P("Editar", "Editar", "Edit", "Uredi"), () => { _target = main ? _settings : (IProfile)ProfileBook.Find(_settings.Profiles, n) ?? _settings; Render(); }));
-                if (!main) row.Children.Add(SmallButton(P("Renomear", "Renombrar", "Rename", "Preimenuj"), () => _ = RenameProfileAsync(n)));
+                if (!editing) row.Children.Add(SmallButton(P("Editar", "Editar", "Edit", "Uredi"), () => { _target = main ? _settings : (IProfile)ProfileBook.Find(_settings.Profiles, name) ?? _settings; Render(); }));
+                if (!main) row.Children.Add(SmallButton(P("Renomear", "Renombrar", "Rename", "Preimenuj"), () => _ = RenameProfileAsync(name)));
                 var export = SmallButton(P("Exportar", "Exportar", "Export", "Izvezi"), () => { });
-                export.Flyout = ExportMenu(n);
+                export.Flyout = ExportMenu(name);
                 row.Children.Add(export);
-                if (!main) row.Children.Add(SmallButton("✕", () => _ = DeleteProfileAsync(n)));
-                var label = Label(n);
+                if (!main) row.Children.Add(SmallButton("✕", () => _ = DeleteProfileAsync(name)));
+                var label = Label(name);
                 if (editing) { label.FontWeight = FontWeight.SemiBold; Res(label, TextBlock.ForegroundProperty, "Bp.Accent"); }
                 AddRow(label, row);
             }
@@ -901,8 +896,8 @@ namespace CyraVan.App.Settings
             Section(P("Janela principal", "Ventana principal", "Main window", "Glavni prozor"));
             Choice(Loc.I.Theme, [("dark", Loc.I["ThemeDark"]), ("light", Loc.I["ThemeLight"])],
                 () => _settings.DarkTheme ? "dark" : "light", v => _settings.DarkTheme = v == "dark");
-            Choice(Loc.I["AccentColour"], ThemeManager.Accents.Select(a => (a.Item1,
-                        (a.Item1 == "orange" && Brand.IsObvidex) ? Loc.I.Pick("Verde Obvidex", "Verde Obvidex", "Obvidex green", "Obvidex zelena") : Loc.I["Accent_" + a.Item1])).ToArray(),
+            Choice(Loc.I["AccentColour"], ThemeManager.Accents.Select(a => (a.Id,
+                        (a.Id == "orange" && Brand.IsObvidex) ? Loc.I.Pick("Verde Obvidex", "Verde Obvidex", "Obvidex green", "Obvidex zelena") : Loc.I["Accent_" + a.Id])).ToArray(),
                 () => _settings.Accent, v => _settings.Accent = v);
 
             Section(P("Ecrã de entrada", "Pantalla de inicio de sesión", "Sign-in screen", "Ekran za prijavu"));
@@ -946,21 +941,19 @@ namespace CyraVan.App.Settings
             Section(P("Peso da letra por secção", "Grosor de la letra por sección", "Font weight by section", "Težina slova po sekciji"));
             var weights = new[] { ("300", P("Leve", "Ligera", "Light", "Lako")), ("400", "Normal"), ("500", P("Médio", "Media", "Medium", "Srednje")),
                 ("600", P("Semi-negrito", "Seminegrita", "Semi-bold", "Polu-masno")), ("700", P("Negrito", "Negrita", "Bold", "Masno")), ("800", P("Extra-negrito", "Extranegrita", "Extra bold", "Ekstra masno")) };
-            foreach (var (section, ptw, es, en, sr) in LadderStyle.WeightSections)
+            foreach (var (section, pt, es, en, sr) in LadderStyle.WeightSections)
             {
-                var section0 = section;
-                Choice(P(ptw, es, en, sr), weights,
-                    () => style.WeightOf(section0).ToString(CultureInfo.InvariantCulture),
-                    v => style.SetWeight(section0, int.Parse(v, CultureInfo.InvariantCulture)));
+                Choice(P(pt, es, en, sr), weights,
+                    () => style.WeightOf(section).ToString(CultureInfo.InvariantCulture),
+                    v => style.SetWeight(section, int.Parse(v, CultureInfo.InvariantCulture)));
             }
 
             Section(P("Larguras das colunas", "Anchos de las columnas", "Column widths", "Širine kolona"));
             foreach (var c in LadderStyle.DefaultColumns)
             {
-                var column = c;
                 // Reads the effective width through BaseWidth, but each edit is stored in Widths
                 // as an explicit per-column value.
-                Stepper(LadderPreview.ColumnName(c), () => (decimal)style.BaseWidth(column), v => style.Widths[column] = (double)v, 24, 200, 2, "0");
+                Stepper(LadderPreview.ColumnName(c), () => (decimal)style.BaseWidth(c), v => style.Widths[c] = (double)v, 24, 200, 2, "0");
             }
 
             Section(P("Cores", "Colores", "Colours", "Boje"));
@@ -1099,7 +1092,7 @@ namespace CyraVan.App.Settings
         private void BuildGeneral()
         {
             Section(Loc.I.LanguageLabel);
-            Choice(Loc.I.LanguageLabel, Loc.Languages.Select(l => (l.Item1, l.Item2)).ToArray(),
+            Choice(Loc.I.LanguageLabel, Loc.Languages.Select(l => (l.Code, l.Name)).ToArray(),
                 () => _settings.Language, v => _settings.Language = v);
 
             Section(Loc.I["SecSignIn"]);
@@ -1128,17 +1121,15 @@ namespace CyraVan.App.Settings
 
         private void Section(string title)
         {
-            var section = Body.Children;
             // Section headers follow the theme's text colour resource.
-            section.Add(Res(new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 18, 0, 6) }, TextBlock.ForegroundProperty, "Bp.Text"));
+            Body.Children.Add(Res(new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 18, 0, 6) }, TextBlock.ForegroundProperty, "Bp.Text"));
         }
 
         private void Note(string text)
         {
-            var note = Body.Children;
             // Notes follow the theme's muted colour resource and wrap.
-            note.Add(Res(new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap,
-                                          Margin = new Thickness(0, 0, 0, 8) }, TextBlock.ForegroundProperty, "Bp.Muted"));
+            Body.Children.Add(Res(new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap,
+                                                   Margin = new Thickness(0, 0, 0, 8) }, TextBlock.ForegroundProperty, "Bp.Muted"));
         }
 
         private static TextBlock Label(string text, bool wrap = false)

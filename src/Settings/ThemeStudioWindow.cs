@@ -48,7 +48,7 @@ public sealed partial class ThemeStudioWindow : Window
 
 	/// <summary>The palette a control can name.</summary>
 	// (key, Portuguese, English), grouped the way the app is built.
-	private static readonly (string K, string Pt, string En)[] ColourKeys =
+	private static readonly (string Key, string Pt, string En)[] ColourKeys =
 	[
 		("Bp.Background", "Fundo das janelas",       "Window background"),
 		("Bp.Panel",      "Fundo do navegador",      "Navigator background"),
@@ -336,7 +336,7 @@ public sealed partial class ThemeStudioWindow : Window
 			v => _settings.UiFontScale = (double)v, 0.8m, 1.5m, 0.05m, "0.00×");
 
 		Row(P("Peso (−2 … +2)", "Peso (−2 … +2)", "Weight (−2 … +2)", "Težina (−2 … +2)"),
-			StepperControl(() => (decimal)_settings.UiFontWeight,
+			StepperControl(() => _settings.UiFontWeight,
 				v => _settings.UiFontWeight = (int)v, -2, 2, 1,
 				v => UiFonts.WeightText((int)v)));
 
@@ -378,12 +378,12 @@ public sealed partial class ThemeStudioWindow : Window
 			TypeZoneSetting Zone() => _settings.ThemeType.TryGetValue(id, out var z) ? z : new TypeZoneSetting();
 			void Change(Action<TypeZoneSetting> change)
 			{
-				var zz = Zone();
-				change(zz);
+				var zone = Zone();
+				change(zone);
 				// A zone that is back to its defaults is removed, so ThemeType only holds zones
 				// that differ from the app-wide type.
-				if (zz.IsDefault) _settings.ThemeType.Remove(id);
-				else _settings.ThemeType[id] = zz;
+				if (zone.IsDefault) _settings.ThemeType.Remove(id);
+				else _settings.ThemeType[id] = zone;
 			}
 
 			var fam = new ComboBox { Classes = { "setcombo" }, Width = 190 };
@@ -402,7 +402,7 @@ public sealed partial class ThemeStudioWindow : Window
 			var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
 			line.Children.Add(fam);
 			line.Children.Add(Small(P("peso", "grosor", "weight", "težina")));
-			line.Children.Add(StepperControl(() => (decimal)(Zone().Weight ?? 0),
+			line.Children.Add(StepperControl(() => Zone().Weight ?? 0,
 				v => Change(z => z.Weight = v == 0 ? null : (int)v), -3, 3, 1,
 				v => UiFonts.WeightText((int)v), 30));
 			line.Children.Add(Small(P("tamanho", "tamaño", "size", "veličina")));

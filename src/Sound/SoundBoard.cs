@@ -245,15 +245,15 @@ public static class SoundBoard
             pcm[i] = (short)Math.Clamp(v * env * 0.6 * 32767, -32768, 32767);
         }
 
-        using var ms2 = new MemoryStream();
-        using var w = new BinaryWriter(ms2);
+        using var stream = new MemoryStream();
+        using var w = new BinaryWriter(stream);
         // The RIFF size is 36 header bytes plus data; 88200 is 44100 Hz × 2 bytes per mono sample.
         w.Write("RIFF"u8); w.Write(36 + n * 2); w.Write("WAVE"u8);
         w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
         w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16);
         w.Write("data"u8); w.Write(n * 2);
         foreach (var x in pcm) w.Write(x);
-        return ms2.ToArray();
+        return stream.ToArray();
     }
 
     [SupportedOSPlatform("windows")] [DllImport("winmm.dll", SetLastError = true)]

@@ -164,11 +164,11 @@ public static class ThemeManager
         {
             // Read after the user overrides, so both borders follow a customised accent. Its own
             // alpha is dropped.
-            var a = accentBrush.Color;
+            var accent = accentBrush.Color;
             // Alpha 128 of 255 is about 50% opacity.
-            app.Resources["Bp.FocusBorder"] = new SolidColorBrush(Color.FromArgb(128, a.R, a.G, a.B));
+            app.Resources["Bp.FocusBorder"] = new SolidColorBrush(Color.FromArgb(128, accent.R, accent.G, accent.B));
             // Alpha 72 of 255 is about 28% opacity.
-            app.Resources["Bp.AccentBorder"] = new SolidColorBrush(Color.FromArgb(72, a.R, a.G, a.B));
+            app.Resources["Bp.AccentBorder"] = new SolidColorBrush(Color.FromArgb(72, accent.R, accent.G, accent.B));
         }
 
         // Stored as a double, not an int, and clamped to 10–18, the same range the tree zone uses.

@@ -115,11 +115,11 @@ public sealed class BetsPanel : PaintedPart
             {
                 // how long the order has been in the book, in the gap between
                 // the odds and the money when it fits
-                var el = (long)Math.Max(0, (now - created).TotalSeconds);
+                var seconds = (long)Math.Max(0, (now - created).TotalSeconds);
                 // Integer division truncates. For example, 4000s shows as "1h" and 7199s also
                 // shows as "1h".
-                var age = el < 60 ? el + "s" : el < 3600 ? el / 60 + "m"
-                    : el < 86400 ? el / 3600 + "h" : el / 86400 + "d";
+                var age = seconds < 60 ? seconds + "s" : seconds < 3600 ? seconds / 60 + "m"
+                    : seconds < 86400 ? seconds / 3600 + "h" : seconds / 86400 + "d";
                 var gap = new Rect(pill.X + 5 + used, pill.Y, Math.Max(0, r - mw - 2 - (pill.X + 5 + used)), pill.Height);
                 // The age is drawn only with 8px to spare. In a narrow pill it is dropped, and the
                 // odds and money stay readable.
@@ -131,9 +131,9 @@ public sealed class BetsPanel : PaintedPart
         {
             // one column: unmatched first, then matched — the list (and its
             // scroll) just runs on, no equal-height pairing
-            var y2 = sy;
-            foreach (var o in unmatched) { Row(new Rect(2, y2, whole.Width - 4, rowH), o, false, "U"); y2 += pitch; }
-            foreach (var o in matched) { Row(new Rect(2, y2, whole.Width - 4, rowH), o, true, "M"); y2 += pitch; }
+            var y = sy;
+            foreach (var o in unmatched) { Row(new Rect(2, y, whole.Width - 4, rowH), o, false, "U"); y += pitch; }
+            foreach (var o in matched) { Row(new Rect(2, y, whole.Width - 4, rowH), o, true, "M"); y += pitch; }
         }
         else
         {

@@ -104,7 +104,7 @@ public sealed class GraphStrip : PaintedPart
             DrawIn(ctx, Loc.I.Pick("Ainda sem negociação", "Aún sin negociación", "No trades yet", "Još nema trgovine"), sub, 11, plot, c.GraphText, 0);
             return;
         }
-        var t0 = from; var t1 = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
         var lo = pts.Min(p => p.Odds);
         var hi = pts.Max(p => p.Odds);
         if (hi == lo)   // a still market: NEVER a zero-height scale — give it at least one tick either way
@@ -122,7 +122,7 @@ public sealed class GraphStrip : PaintedPart
         var volBrush = new SolidColorBrush(c.GraphVolume);
         foreach (var h in pts.Where(h => h.TradedVol > 0))
         {
-            var x = Sx(h.T, plot, t0, t1);
+            var x = Sx(h.T, plot, from, now);
             var bh = plot.Height * 0.35 * (double)(h.TradedVol / vmax);
             ctx.FillRectangle(volBrush, new Rect(x - 1.5, plot.Bottom - bh, 3, bh));
         }
@@ -131,20 +131,20 @@ public sealed class GraphStrip : PaintedPart
         Point S(double x, decimal o) => new(x, plot.Bottom - plot.Height * (double)((o - lo) / (hi - lo)));
         // Gives a trade's x across the span, with a one-second floor on the span. For example, in
         // a 15m span, a trade 5 minutes ago sits two-thirds across.
-        double Sx(DateTime t, Rect r2, DateTime a, DateTime b) =>
-            r2.X + r2.Width * (t - a).TotalSeconds / Math.Max(1, (b - a).TotalSeconds);
+        double Sx(DateTime t, Rect r, DateTime start, DateTime end) =>
+            r.X + r.Width * (t - start).TotalSeconds / Math.Max(1, (end - start).TotalSeconds);
 
         // a STEP line: each price holds until the next trade prints a new one
         var geo = new StreamGeometry();
         using (var g = geo.Open())
         {
-            g.BeginFigure(new Point(Sx(pts[0].T, plot, t0, t1), S(0, pts[0].Odds).Y), false);
+            g.BeginFigure(new Point(Sx(pts[0].T, plot, from, now), S(0, pts[0].Odds).Y), false);
             for (var i = 1; i < pts.Count; i++)
             {
                 // Go across at the old price first, then up or down at the trade's time. Reversing
                 // these two lines would draw slopes.
-                g.LineTo(new Point(Sx(pts[i].T, plot, t0, t1), S(0, pts[i - 1].Odds).Y), true);
-                g.LineTo(new Point(Sx(pts[i].T, plot, t0, t1), S(0, pts[i].Odds).Y), true);
+                g.LineTo(new Point(Sx(pts[i].T, plot, from, now), S(0, pts[i - 1].Odds).Y), true);
+                g.LineTo(new Point(Sx(pts[i].T, plot, from, now), S(0, pts[i].Odds).Y), true);
             }
             g.LineTo(new Point(plot.Right, S(0, pts[^1].Odds).Y), true);   // the price NOW
         }
@@ -158,7 +158,7 @@ public sealed class GraphStrip : PaintedPart
         {
             ctx.FillRectangle(new SolidColorBrush(c.GraphCursor), new Rect(m.X, plot.Y, 1, plot.Height));
             // The inverse of Sx: the time under the pointer's x.
-            var at = t0 + TimeSpan.FromSeconds((m.X - plot.X) / plot.Width * (t1 - t0).TotalSeconds);
+            var at = from + TimeSpan.FromSeconds((m.X - plot.X) / plot.Width * (now - from).TotalSeconds);
             // The last trade at or before that time is the price standing there.
             var near = pts.LastOrDefault(h => h.T <= at);
             // A default timestamp means no trade lies at or before the pointer, so no readout is

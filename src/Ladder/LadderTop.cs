@@ -104,11 +104,11 @@ public sealed class LadderTop : PaintedPart
                     new Point(gr.Right - gr.Width * .1, gr.Y + gr.Height / 2));
         }
 
-        var tf2 = Face(look, look.TitleWeight);
+        var titleFace = Face(look, look.TitleWeight);
         // The title runs from just right of the mark to 6 px short of the minimise button. Below
         // 20 px of room it is not drawn.
-        double titleEnd = x2 - 6, infoEnd = markBox.Right + 8;
-        if (titleEnd - infoEnd > 20)
+        double titleEnd = x2 - 6, titleStart = markBox.Right + 8;
+        if (titleEnd - titleStart > 20)
         {
             // Shows the event name alone when the market name is empty or repeats it, ignoring
             // case.
@@ -117,10 +117,10 @@ public sealed class LadderTop : PaintedPart
                               ? w.EventName : $"{w.EventName} - {w.MarketName}";
             // If the combined line does not fit, shows the event name alone, and DrawIn clips it
             // if needed.
-            string shown = Measure(line, tf2, look.TitleFontSize) <= titleEnd - infoEnd
+            string shown = Measure(line, titleFace, look.TitleFontSize) <= titleEnd - titleStart
                 ? line : w.EventName;
-            DrawIn(ctx, shown, tf2, look.TitleFontSize,
-                new Rect(infoEnd, 0, titleEnd - infoEnd, TitleH), c.TitleText, align: -1);
+            DrawIn(ctx, shown, titleFace, look.TitleFontSize,
+                new Rect(titleStart, 0, titleEnd - titleStart, TitleH), c.TitleText, align: -1);
         }
 
         // --- info row: cashout, score, market state ---
@@ -182,17 +182,17 @@ public sealed class LadderTop : PaintedPart
                 Color tri = !avail ? LadderText.Blend(c.WindowBg, c.TitleText, .3)
                             : hov ? c.Active : c.TitleText;
                 var tc = new Point(r.X + r.Width / 2, r.Y + r.Height / 2);
-                var tri2 = new StreamGeometry();
-                using (var g2 = tri2.Open())
+                var arrow = new StreamGeometry();
+                using (var g = arrow.Open())
                 {
                     bool up = dir > 0;
                     // Up: the base sits 3 below centre and the apex 4 above. Down mirrors this.
-                    g2.BeginFigure(new Point(tc.X - 5, up ? tc.Y + 3 : tc.Y - 3), true);
-                    g2.LineTo(new Point(tc.X + 5, up ? tc.Y + 3 : tc.Y - 3), true);
-                    g2.LineTo(new Point(tc.X, up ? tc.Y - 4 : tc.Y + 4), true);
-                    g2.EndFigure(true);
+                    g.BeginFigure(new Point(tc.X - 5, up ? tc.Y + 3 : tc.Y - 3), true);
+                    g.LineTo(new Point(tc.X + 5, up ? tc.Y + 3 : tc.Y - 3), true);
+                    g.LineTo(new Point(tc.X, up ? tc.Y - 4 : tc.Y + 4), true);
+                    g.EndFigure(true);
                 }
-                ctx.DrawGeometry(new SolidColorBrush(tri), null, tri2);
+                ctx.DrawGeometry(new SolidColorBrush(tri), null, arrow);
             }
             xr -= 6;
         }

@@ -100,7 +100,7 @@ public sealed partial class LadderWindow
     /// </summary>
     internal sealed class PriceGrid : PaintedPart
     {
-        private readonly RunnerPane _p;
+        private readonly RunnerPane _pane;
         private string? _armed;
         private bool _scrolling;
         /// <summary>A brush stroke under way: its side and the ticks passed, in order.</summary>
@@ -109,10 +109,10 @@ public sealed partial class LadderWindow
         private (string Kind, int Index, double From, double At)? _columnDrag;
         public event Action<string>? Released;
 
-        internal PriceGrid(RunnerPane pane) => _p = pane;
-        internal RunnerPane Pane => _p;
+        internal PriceGrid(RunnerPane pane) => _pane = pane;
+        internal RunnerPane Pane => _pane;
 
-        protected override Size MeasureOverride(Size availableSize) => new(_p.Width, 0);
+        protected override Size MeasureOverride(Size availableSize) => new(_pane.Width, 0);
 
         private static double HeaderH(LadderStyle s) => Math.Round(s.HeaderFontSize + 10);
         private static double RowH(LadderStyle s) => Math.Max(8, s.RowHeight);
@@ -132,7 +132,7 @@ public sealed partial class LadderWindow
         internal void Arm(string id) => _armed = id;
 
         private void SetTop(int top, LadderStyle s) =>
-            _p.Top = Math.Clamp(top, Math.Min(Rows(s) - 1, Ticks.All.Length - 1), Ticks.All.Length - 1);
+            _pane.Top = Math.Clamp(top, Math.Min(Rows(s) - 1, Ticks.All.Length - 1), Ticks.All.Length - 1);
 
         /// <summary>Puts the middle of the spread (or the last traded price) on the middle row.</summary>
         internal void Centre()
@@ -143,11 +143,11 @@ public sealed partial class LadderWindow
 
         private void Recentre()
         {
-            if (_p.Runner is not { } r || Owner is not { } w) return;
+            if (_pane.Runner is not { } r || Owner is not { } w) return;
             int? mid = r.BestBack is { } b && r.BestLay is { } l ? (Ticks.IndexOf(b) + Ticks.IndexOf(l) + 1) / 2
                 : (r.Ltp ?? r.BestBack ?? r.BestLay) is { } one ? Ticks.IndexOf(one) : null;
             if (mid is { } m) SetTop(m + Rows(w.CurrentLook) / 2, w.CurrentLook);
-            _p.Centred = true;
+            _pane.Centred = true;
         }
 
         internal void BeginStroke(string kind, int idx) => _stroke = (kind, new List<int> { idx });
@@ -169,7 +169,7 @@ public sealed partial class LadderWindow
         {
             base.OnPointerWheelChanged(e);
             if (Owner is not { } w) return;
-            SetTop(_p.Top + Math.Sign(e.Delta.Y) * Math.Max(1, w.CurrentLook.ScrollRows), w.CurrentLook);
+            SetTop(_pane.Top + Math.Sign(e.Delta.Y) * Math.Max(1, w.CurrentLook.ScrollRows), w.CurrentLook);
             e.Handled = true;
             InvalidateVisual();
         }
@@ -194,7 +194,7 @@ public sealed partial class LadderWindow
             _armed = null;
             _scrolling = false;
             var pos = e.GetPosition(this);
-            if (_stroke is { } st) Owner?.OnStroke(_p, st.Kind == "b", st.Cells);
+            if (_stroke is { } st) Owner?.OnStroke(_pane, st.Kind == "b", st.Cells);
             if (_columnDrag is { } d && Owner is { } w) DropColumn(w.CurrentLook, d.Kind, d.Index, d.At - d.From, pos.X);
             _stroke = null;
             _columnDrag = null;
@@ -243,7 +243,7 @@ public sealed partial class LadderWindow
             var s = w.CurrentLook;
             var c = s.Colors();
             var settings = w.Settings;
-            if (!_p.Centred && _p.Runner != null && Bounds.Height > 0) Recentre();
+            if (!_pane.Centred && _pane.Runner != null && Bounds.Height > 0) Recentre();
             double rh = RowH(s), hh = HeaderH(s), width = Bounds.Width, size = s.GridFontSize;
             int rows = Rows(s);
             var face = Face(s, s.GridWeight);
@@ -279,34 +279,34 @@ public sealed partial class LadderWindow
             if (_columnDrag is { } drag)
                 ctx.FillRectangle(new SolidColorBrush(c.Active), new Rect(Math.Clamp(drag.At, 0, width) - 1, 0, 2, Bounds.Height));
 
-            var rb = _p.Runner;
+            var rb = _pane.Runner;
             var none = new Dictionary<decimal, decimal>();
             // Each column shows the side HeaderHoldsBacks gives it: a column that holds backs shows the runner's back book.
             Dictionary<decimal, decimal> Depth(LadderColumn col) => rb == null ? none : s.HeaderHoldsBacks(col) ? rb.Back : rb.Lay;
             var backDepth = Depth(LadderColumn.Back);
             var layDepth = Depth(LadderColumn.Lay);
-            Dictionary<decimal, decimal> Mine(bool back) => _p.Mine.Where(o => o.IsUnmatched && o.IsBack == back)
+            Dictionary<decimal, decimal> Mine(bool back) => _pane.Mine.Where(o => o.IsUnmatched && o.IsBack == back)
                 .GroupBy(o => o.Odds).ToDictionary(g => g.Key, g => g.Sum(o => o.Remaining));
             var myBacks = Mine(true);
             var myLays = Mine(false);
             // Ao vivo, as minhas ordens ainda à espera do atraso mostram os segundos que faltam em vez do valor.
             int fallback = (int)Math.Ceiling((w.Book?.InPlayDelayMs ?? 0) / 1000.0);
-            var waiting = _p.Mine.Where(o => o.IsUnmatched && o.DelayLeft(fallback) != null)
+            var waiting = _pane.Mine.Where(o => o.IsUnmatched && o.DelayLeft(fallback) != null)
                 .GroupBy(o => (o.IsBack, o.Odds)).ToDictionary(g => g.Key, g => g.Max(o => o.DelayLeft(fallback)!.Value));
             string MyLabel(bool back, decimal price, decimal amount) => waiting.TryGetValue((back, price), out var left)
                 ? left.ToString(CultureInfo.InvariantCulture) + "s" : LadderText.Money(amount, s.RoundAmounts, settings);
-            var shown = Enumerable.Range(0, rows).Select(r => _p.Top - r)
+            var shown = Enumerable.Range(0, rows).Select(r => _pane.Top - r)
                 .Where(i => i >= 0 && i < Ticks.All.Length).Select(i => Ticks.All[i]).ToList();
             decimal Most(Dictionary<decimal, decimal> d) => Math.Max(1m, shown.Select(pr => d.GetValueOrDefault(pr)).DefaultIfEmpty().Max());
-            decimal mostBack = Most(backDepth), mostLay = Most(layDepth), mostTraded = Most(_p.Traded);
-            bool position = _p.OwnWin != 0 || _p.OwnLose != 0;
+            decimal mostBack = Most(backDepth), mostLay = Most(layDepth), mostTraded = Most(_pane.Traded);
+            bool position = _pane.OwnWin != 0 || _pane.OwnLose != 0;
             // Sem «pintar todas», o vazio só se pinta do lado do livro a que a coluna pertence.
             bool Tinted(Dictionary<decimal, decimal> d, decimal price) => s.TintAllEmpty
                 || d.Count > 0 && (ReferenceEquals(d, rb?.Back) ? price <= d.Keys.Max() : price >= d.Keys.Min());
 
             for (int r = 0; r < rows; r++)
             {
-                int idx = _p.Top - r;
+                int idx = _pane.Top - r;
                 if (idx < 0 || idx >= Ticks.All.Length) continue;
                 var price = Ticks.All[idx];
                 string at = idx.ToString(CultureInfo.InvariantCulture);
@@ -379,7 +379,7 @@ public sealed partial class LadderWindow
                         case LadderColumn.Volume:
                         {
                             ctx.FillRectangle(Solid(c.GridBg), cell);
-                            var traded = _p.Traded.GetValueOrDefault(price);
+                            var traded = _pane.Traded.GetValueOrDefault(price);
                             if (traded <= 0) break;
                             ctx.FillRectangle(Solid(c.Volume), cell.WithWidth(cell.Width * (double)(traded / mostTraded)));
                             DrawIn(ctx, LadderText.Money(traded, true, settings), face, size, text, c.VolumeText, 1);
@@ -390,7 +390,7 @@ public sealed partial class LadderWindow
                             ctx.FillRectangle(Solid(c.GridBg), cell);
                             if (!position) break;
                             // O que fica, ganhe ou perca, fechando a este preço.
-                            var v = PnL.CloseAt(_p.OwnWin, _p.OwnLose, price);
+                            var v = PnL.CloseAt(_pane.OwnWin, _pane.OwnLose, price);
                             DrawIn(ctx, LadderText.Money(v, s.RoundAmounts, settings), face, size, text,
                                 LadderText.Shade(v, settings, c.Win, c.Lose, c.CellText));
                             break;
@@ -425,7 +425,7 @@ public sealed partial class LadderWindow
                 ctx.FillRectangle(new SolidColorBrush(LadderText.Blend(c.GridBg, c.GridLine, .25)), track);
                 int n = Ticks.All.Length;
                 double th = Math.Max(12, area.Height * rows / n);
-                double ty = hh + (area.Height - th) * Math.Clamp((n - 1 - _p.Top) / (double)Math.Max(1, n - rows), 0, 1);
+                double ty = hh + (area.Height - th) * Math.Clamp((n - 1 - _pane.Top) / (double)Math.Max(1, n - rows), 0, 1);
                 Round(ctx, new Rect(track.X + 1, ty, 5, th), 2, LadderText.Blend(c.GridBg, c.CellText, .5));
             }
         }
@@ -437,8 +437,8 @@ public sealed partial class LadderWindow
         private void Chart(DrawingContext ctx, LadderColors c, double x, double w, double hh, double rh)
         {
             var from = DateTime.UtcNow.AddMinutes(-15);
-            var pts = _p.History.Where(h => h.T >= from).ToList();
-            double Y(decimal odds) => hh + (_p.Top - Ticks.IndexOf(odds)) * rh + rh / 2;
+            var pts = _pane.History.Where(h => h.T >= from).ToList();
+            double Y(decimal odds) => hh + (_pane.Top - Ticks.IndexOf(odds)) * rh + rh / 2;
             double X(DateTime t) => x + 2 + (w - 5) * (t - from).TotalSeconds / (15 * 60);
             using var clip = ctx.PushClip(new Rect(x, hh, w - 1, Math.Max(0, Bounds.Height - hh)));
             var still = new Pen(new SolidColorBrush(LadderText.Blend(c.GridBg, c.CellText, .5)), 1.5);

@@ -34,8 +34,8 @@ public sealed partial class LadderWindow
     internal static decimal StakeAt(StakeType type, bool back, decimal amount, decimal odds)
     {
         if (amount <= 0 || odds <= 1) return 0;
-        bool perTick = type switch { StakeType.L => !back, StakeType.P => back, StakeType.M => true, _ => false };
-        return Math.Round(perTick ? amount / (odds - 1) : amount, 2, MidpointRounding.AwayFromZero);
+        bool liabilityOrProfit = type switch { StakeType.L => !back, StakeType.P => back, StakeType.M => true, _ => false };
+        return Math.Round(liabilityOrProfit ? amount / (odds - 1) : amount, 2, MidpointRounding.AwayFromZero);
     }
 
     /// <summary>

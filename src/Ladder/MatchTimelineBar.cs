@@ -59,20 +59,20 @@ public sealed class MatchTimelineBar : PaintedPart
         // Cleared before any early return, so a bar drawn without marks shows no tooltips from an
         // earlier paint.
         _marks.Clear();
-        var bar = Owner;
-        if (bar is null) return;
-        var s = bar.CurrentLook;
-        var k = s.Colors();
+        var owner = Owner;
+        if (owner is null) return;
+        var s = owner.CurrentLook;
+        var c = s.Colors();
         double w = Bounds.Width, h = Bounds.Height;
-        ctx.FillRectangle(new SolidColorBrush(k.WindowBg), new Rect(0, 0, w, h));
+        ctx.FillRectangle(new SolidColorBrush(c.WindowBg), new Rect(0, 0, w, h));
         // A faint line says where this row starts.
-        var under = LadderText.Blend(k.WindowBg, k.TitleText, .15);
+        var under = LadderText.Blend(c.WindowBg, c.TitleText, .15);
         ctx.FillRectangle(new SolidColorBrush(under), new Rect(0, 0, w, 1));
         var t = _timeline;
         // Below 120 px wide only the background and the top line are drawn.
         if (t is null || w < 120) return;
-        var text = k.TitleText;
-        var faint = LadderText.Blend(k.WindowBg, text, .35);
+        var text = c.TitleText;
+        var faint = LadderText.Blend(c.WindowBg, text, .35);
         var numFace = Face(s, s.InfoWeight);
         double numSize = System.Math.Max(6, s.TitleFontSize - 1);
         // Two count lines inside 4 px margins. For example, h = 46 gives half = 19: home in 4..23,
@@ -84,11 +84,11 @@ public sealed class MatchTimelineBar : PaintedPart
         double glyph = 11, gap = 8, flag = 16;
         // Every count column is as wide as the widest of all six numbers, so the home and away
         // columns line up.
-        double Col = System.Linq.Enumerable.Max(new[]
+        double countW = System.Linq.Enumerable.Max(new[]
         {
             t.HomeYellow, t.AwayYellow, t.HomeRed, t.AwayRed, t.HomeCorners, t.AwayCorners
         }, Num) + gap;
-        double colW = glyph + Col, flagCol = flag + Col;
+        double colW = glyph + countW, flagCol = flag + countW;
 
         for (int side = 0; side < 2; side++)
         {
@@ -96,19 +96,19 @@ public sealed class MatchTimelineBar : PaintedPart
             double top = 4 + side * half, x = 8, cy = top + half / 2;
             Card(ctx, new Rect(x, cy - 5, 7, 10), Yellow);
             DrawIn(ctx, (home ? t.HomeYellow : t.AwayYellow).ToString(), numFace, numSize,
-                new Rect(x + glyph, top, Col, half), k.TitleText, -1);
+                new Rect(x + glyph, top, countW, half), c.TitleText, -1);
             x += colW;
             Card(ctx, new Rect(x, cy - 5, 7, 10), Red);
             DrawIn(ctx, (home ? t.HomeRed : t.AwayRed).ToString(), numFace, numSize,
-                new Rect(x + glyph, top, Col, half), k.TitleText, -1);
+                new Rect(x + glyph, top, countW, half), c.TitleText, -1);
             x += colW;
             // The flag path is drawn in a 48-unit box. Scaling by 13/48 makes it 13 px, and the
             // move centres it on cy.
             using (ctx.PushTransform(Matrix.CreateScale(13 / 48.0, 13 / 48.0)
                 * Matrix.CreateTranslation(x - 2, cy - 6.5)))
-                ctx.DrawGeometry(new SolidColorBrush(k.TitleText), null, CornerFlag);
+                ctx.DrawGeometry(new SolidColorBrush(c.TitleText), null, CornerFlag);
             DrawIn(ctx, (home ? t.HomeCorners : t.AwayCorners).ToString(), numFace, numSize,
-                new Rect(x + 15, top, flagCol - 15, half), k.TitleText, -1);
+                new Rect(x + 15, top, flagCol - 15, half), c.TitleText, -1);
         }
 
         // The clock takes the rest: one bar from kick-off, with the minute reached at its end.
@@ -118,13 +118,13 @@ public sealed class MatchTimelineBar : PaintedPart
         double scale = System.Math.Clamp(numSize / 11, 1, 1.45);
 
         bool isHT = t.IsHalfTime, isSH = t.IsSecondHalf;
-        string score2 = t.HalfTimeScore;
+        string halfTimeScore = t.HalfTimeScore;
         var timeType = new Typeface(numFace.FontFamily, weight: FontWeight.SemiBold, stretch: FontStretch.Normal);
         // At half-time the chip on the bar says it; in the second half the half-time score is
         // shown under the minute.
         string minuteText = isHT ? "" :
             t.AddedMinute > 0 ? $"{t.Minute}'+{t.AddedMinute}" : t.Minute > 0 ? $"{t.Minute}'" : "";
-        string scoreText = isSH && score2 is not null ? "HT " + score2 : "";
+        string scoreText = isSH && halfTimeScore is not null ? "HT " + halfTimeScore : "";
         var timeFt = Text(minuteText, timeType, System.Math.Max(11, numSize), text);
         var scoreFt = Text(scoreText, timeType, System.Math.Max(10, numSize - 1), HalfTime);
         double pillW = System.Math.Max(minuteText.Length > 0 ? timeFt.Width : 0,
@@ -182,7 +182,7 @@ public sealed class MatchTimelineBar : PaintedPart
         // At half-time a chip just past the 45 tick says so, kept inside the bar.
         if (isHT)
         {
-            var ft = Text(Loc.I.Pick("INTERVALO", "DESCANSO", "HALF TIME", "POLUVREME") + (score2 is null ? "" : "   " + score2),
+            var ft = Text(Loc.I.Pick("INTERVALO", "DESCANSO", "HALF TIME", "POLUVREME") + (halfTimeScore is null ? "" : "   " + halfTimeScore),
                 timeType, System.Math.Max(12, numSize), HalfTimeText);
             double chipW = ft.Width + 16, chipH = ft.Height + 6;
             // The chip starts 14 px past the 45 tick and is pulled left so it ends by x1. If it is
@@ -195,12 +195,12 @@ public sealed class MatchTimelineBar : PaintedPart
 
         // Each team's marks are pushed along the line so two events a moment apart are two
         // marks, not one.
-        var lastHome = new Dictionary<bool, double> { [true] = double.MinValue, [false] = double.MinValue };
+        var lastX = new Dictionary<bool, double> { [true] = double.MinValue, [false] = double.MinValue };
         foreach (var i in t.Incidents)
         {
             double ix = Bx(i.Minute);
-            if (ix < lastHome[i.IsHome] + 9 * scale) ix = lastHome[i.IsHome] + 9 * scale;
-            lastHome[i.IsHome] = ix;
+            if (ix < lastX[i.IsHome] + 9 * scale) ix = lastX[i.IsHome] + 9 * scale;
+            lastX[i.IsHome] = ix;
             double iy = i.IsHome ? mid - 11 * scale : mid + 11 * scale;
             // Grown by 2 px so small marks are easier to hover.
             _marks.Add((Mark(ctx, i.Kind, ix, iy, faint, scale).Inflate(2), i));

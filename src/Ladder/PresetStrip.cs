@@ -97,7 +97,6 @@ public sealed class PresetStrip : PaintedPart
         // older layout.
         var i = int.Parse(id[7..], CultureInfo.InvariantCulture);
         if (i < 0 || i >= s.Presets.Count) return null;
-        var v = s.Presets[i];
-        return (v, s.PresetsFollowType ? (Pane?.Type ?? StakeType.S) : s.PresetType(i));
+        return (s.Presets[i], s.PresetsFollowType ? (Pane?.Type ?? StakeType.S) : s.PresetType(i));
     }
 }

@@ -39,8 +39,7 @@ public sealed class RunnerHead : PaintedPart
         // Colours a P/L figure by win, lose or even, using the settings.
         Color Tone(decimal v) => LadderText.Shade(v, settings, c.Win, c.Lose, c.WhatIfEven);
 
-        double x = 0, y = 0, width = Bounds.Width;
-        var head = new Rect(x, y, width, Bounds.Height);
+        var head = new Rect(0, 0, Bounds.Width, Bounds.Height);
         var tf = Face(look, look.RunnerWeight);
         var stakeFace = Face(look, look.StakeWeight);
         var whatFace = Face(look, look.WhatIfWeight);
@@ -58,15 +57,15 @@ public sealed class RunnerHead : PaintedPart
         {
             // The grey drop-down triangle at the chip's right end.
             var m = new Point(chip.Right - 14, chip.Y + chip.Height / 2);
-            var k = new StreamGeometry();
-            using (var kg = k.Open())
+            var triangle = new StreamGeometry();
+            using (var g = triangle.Open())
             {
-                kg.BeginFigure(new Point(m.X - 4, m.Y - 2.5), true);
-                kg.LineTo(new Point(m.X + 4, m.Y - 2.5), true);
-                kg.LineTo(new Point(m.X, m.Y + 3), true);
-                kg.EndFigure(true);
+                g.BeginFigure(new Point(m.X - 4, m.Y - 2.5), true);
+                g.LineTo(new Point(m.X + 4, m.Y - 2.5), true);
+                g.LineTo(new Point(m.X, m.Y + 3), true);
+                g.EndFigure(true);
             }
-            ctx.DrawGeometry(new SolidColorBrush(Color.FromRgb(0x83, 0x89, 0x90)), null, k);
+            ctx.DrawGeometry(new SolidColorBrush(Color.FromRgb(0x83, 0x89, 0x90)), null, triangle);
         }
 
         var stakeRow = new Rect(head.X, nameBand.Bottom, head.Width, StakeRowH);
@@ -84,10 +83,10 @@ public sealed class RunnerHead : PaintedPart
         var boxRect = Hit("stake", new Rect(stakeRow.X + 6, yy, typeTile.X - stakeRow.X - 14, 22));
         bool focusHere = w.KeysPane == p;
         // The box is ringed stronger while it holds the keys or the pointer.
-        bool emptyFocus = focusHere || Hover == "stake";
+        bool ringed = focusHere || Hover == "stake";
         Round(ctx, boxRect, 5, c.Field,
-            emptyFocus ? 2 : 1,
-            emptyFocus ? c.RunnerBorder : c.FieldBorder);
+            ringed ? 2 : 1,
+            ringed ? c.RunnerBorder : c.FieldBorder);
         var textBox = new Rect(boxRect.X + 8, boxRect.Y, boxRect.Width - 16, boxRect.Height);
         // With the keys here and not editing, the stake text is highlighted.
         if (focusHere && !p.Editing && p.StakeText.Length > 0)
@@ -148,12 +147,12 @@ public sealed class RunnerHead : PaintedPart
             double ax = whatRow.X + 6 + left + 8;
             double ay = whatRow.Y + (whatRow.Height - 12) / 2;
             var arrow = new StreamGeometry();
-            using (var g2 = arrow.Open())
+            using (var g = arrow.Open())
             {
-                g2.BeginFigure(new Point(ax + 3, ay + 2), true);
-                g2.LineTo(new Point(ax + 11, ay + 6), true);
-                g2.LineTo(new Point(ax + 3, ay + 10), true);
-                g2.EndFigure(true);
+                g.BeginFigure(new Point(ax + 3, ay + 2), true);
+                g.LineTo(new Point(ax + 11, ay + 6), true);
+                g.LineTo(new Point(ax + 3, ay + 10), true);
+                g.EndFigure(true);
             }
             ctx.DrawGeometry(new SolidColorBrush(c.WhatIfEven), null, arrow);
             DrawIn(ctx, LadderText.Cents(sel, settings), whatFace, look.GridFontSize,

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
             // the home folder, not under a .config subfolder.
             var xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             var baseDir = !string.IsNullOrWhiteSpace(xdg) ? xdg : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var d = System.IO.Path.Combine(string.IsNullOrWhiteSpace(xdg) ? baseDir : xdg!, "MeltaTor", "CyraVan");
+            var d = System.IO.Path.Combine(baseDir, "MeltaTor", "CyraVan");
             Directory.CreateDirectory(d); return d;
         }
     }

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
 
     private static readonly FuncTemplate<Panel?> VirtualItemsPanel = new(() => new VirtualizingStackPanel());
 
-    private static readonly FuncDataTemplate<object> SortChipTemplate = new((_, _) => SortChip());
+    private static readonly FuncDataTemplate<object> FilterChipTemplate = new((_, _) => FilterChip());
 
     private static readonly FuncControlTemplate<ItemsControl> ScrollingItemsTemplate = new((_, _) =>
     {
@@ -62,8 +62,8 @@ public partial class MainWindow : Window
     // their own row) and card strips.
     private void BindLists()
     {
-        DayChipList.ItemTemplate = SortChipTemplate;
-        SportChipRow.ItemTemplate = SportChipWrap.ItemTemplate = SortChipTemplate;
+        DayChipList.ItemTemplate = FilterChipTemplate;
+        SportChipRow.ItemTemplate = SportChipWrap.ItemTemplate = FilterChipTemplate;
         SportChipRow.ItemsPanel = SingleRowItemsPanel;
         SportChipWrap.ItemsPanel = WrapItemsPanel;
         TreeList.ItemsPanel = VirtualizingItemsPanel;
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         CardsHost.ItemTemplate = CardStripTemplate;
     }
 
-    private static Button SortChip()
+    private static Button FilterChip()
     {
         var chip = new Button { Classes = { "navchip" } };
         chip.BindClass("selected", new Binding("IsSelected"), null!);

@@ -52,10 +52,8 @@ public partial class MainWindow : Window
             return;
         }
         string suggested = $"{Loc.I.Pick("Mesa", "Mesa", "Table", "Sto")} {_settings.Workspaces.Count + 1}";
-        string? typed = await Settings.Dialogs.Prompt(this, title,
-            Loc.I.Pick("Nome da mesa:", "Nombre de la mesa:", "Table name:", "Ime stola:"), suggested);
-        string? name = typed;
-        name = name?.Trim();
+        string? name = (await Settings.Dialogs.Prompt(this, title,
+            Loc.I.Pick("Nome da mesa:", "Nombre de la mesa:", "Table name:", "Ime stola:"), suggested))?.Trim();
         if (string.IsNullOrEmpty(name)) return;
         if (name.Length > 40) name = name[..40];
 
@@ -87,7 +85,7 @@ public partial class MainWindow : Window
         var order = windows.Select(l => l.Slot).ToList();
         // Only slots 0 to 63 are candidates, so a table longer than the open windows plus the free
         // slots runs past the end of free.
-        var free = System.Linq.Enumerable.Range(0, 64).Where(s => !order.Contains(s)).ToList();
+        var free = Enumerable.Range(0, 64).Where(s => !order.Contains(s)).ToList();
         for (int i = 0; i < slots.Count; i++)
         {
             // Entries go to open windows' slots first, then to free slots from 0 up. For example,

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
             // the sources are also disposed here with the window.
             if (!_signingOut)
             {
-                (catalog as IDisposable)?.Dispose();
+                catalog.Dispose();
                 (ladders as IDisposable)?.Dispose();
             }
             if (Avalonia.Application.Current is not App app) return;
@@ -299,16 +299,16 @@ public partial class MainWindow : Window
         // With no rate the account currency is shown at factor 1. With a rate, 100 at 1.1 shows as
         // 110 in the chosen currency.
         string code = rate is null ? _currency : _settings.Currency;
-        string F(decimal v) => FormatAmount(v * (rate ?? 1), code);
+        string Money(decimal v) => FormatAmount(v * (rate ?? 1), code);
 
-        BalanceText.Text = !_balance.HasValue ? "" : Loc.I.Balance(F(_balance.Value));
+        BalanceText.Text = !_balance.HasValue ? "" : Loc.I.Balance(Money(_balance.Value));
 
         // Exposição e o que sobra para apostar, à maneira do rodapé do ecrã.
-        Pair(ExposureText, Loc.I.Pick("Exp.", "Exp.", "Exp.", "Izl."), _funds?.Exposure, F, "Bp.Accent");
+        Pair(ExposureText, Loc.I.Pick("Exp.", "Exp.", "Exp.", "Izl."), _funds?.Exposure, Money, "Bp.Accent");
         ToolTip.SetTip(ExposureText, Loc.I.Pick("Exposição: o que perdes se tudo correr mal", "Exposición: lo que pierdes si todo sale mal", "Exposure: what you lose if everything goes wrong", "Izloženost: koliko gubiš ako sve krene loše"));
         ToolTip.SetTip(AvailableText, Loc.I.Pick("Disponível: saldo − exposição", "Disponible: saldo − exposición", "Available: balance − exposure", "Dostupno: stanje − izloženost"));
         Pair(AvailableText, Loc.I.Pick("Disp.", "Disp.", "Avail.", "Dost."),
-             _funds is null ? null : _funds.Free ?? (_funds.Balance - _funds.Exposure), F);
+             _funds is null ? null : _funds.Free ?? (_funds.Balance - _funds.Exposure), Money);
 
         AccountStrip.IsVisible = true;
     }

@@ -47,7 +47,7 @@ public abstract class NavRow : ViewModelBase
     public static double Density { get; set; } = 1;
 
     // Scales a size by Density and rounds it to whole pixels.
-    protected static double H(double normal) => System.Math.Round(normal * Density);
+    protected static double Scaled(double normal) => System.Math.Round(normal * Density);
 
     protected NavRow(string key, int level, string title)
     {
@@ -62,7 +62,7 @@ public abstract class NavRow : ViewModelBase
     public ICommand? Activate { get; set; }
 
     /// The children, resolved at flatten time. Null for a market.
-    public global::System.Func<global::System.Collections.Generic.IReadOnlyList<NavRow>>? Children { get; set; }
+    public Func<IReadOnlyList<NavRow>>? Children { get; set; }
 
     /// True for the last child of its parent. Drives which rows stop drawing the guide below their own marker.
     public bool IsLast { get; set; }
@@ -71,7 +71,7 @@ public abstract class NavRow : ViewModelBase
     public bool IsFirst { get; set; }
 
     /// One entry per ancestor, outermost first: whether a guide line is drawn in that ancestor's column.
-    public bool[] AncestorLines { get; set; } = global::System.Array.Empty<bool>();
+    public bool[] AncestorLines { get; set; } = Array.Empty<bool>();
 
     /// Where this row's marker sits, measured from the top of its bounds.
     public virtual double MidY => RowHeight / 2;
@@ -151,9 +151,9 @@ public sealed class CountryRow : NavRow
 
     public string CountText { get; }
     /// <summary>
-    /// H rounds half to even: at Density 1.25, 34 becomes 42.5 and rounds to 42.
+    /// Scaled rounds half to even: at Density 1.25, 34 becomes 42.5 and rounds to 42.
     /// </summary>
-    public override double RowHeight => H(34);
+    public override double RowHeight => Scaled(34);
 }
 
 public sealed class LeagueRow : FavoriteRow
@@ -166,7 +166,7 @@ public sealed class LeagueRow : FavoriteRow
 
     // The item count shown beside the title.
     public string CountText { get; }
-    public override double RowHeight => H(32);
+    public override double RowHeight => Scaled(32);
 }
 
 public sealed partial class EventRow : FavoriteRow
@@ -226,12 +226,12 @@ public sealed partial class EventRow : FavoriteRow
         set => Set(ref field, value);
     }
 
-    public double TitleBandHeight => H(30);
+    public double TitleBandHeight => Scaled(30);
     /// <summary>
     /// Only the title band scales; the 24px below it does not, so at Density 1.5 the row is 45 + 24
     /// = 69.
     /// </summary>
-    public override double RowHeight => H(30) + 24;
+    public override double RowHeight => Scaled(30) + 24;
     /// <summary>
     /// At Density 1 the marker sits 16px down, so the guides meet the folder beside the title, not
     /// at the row's middle.
@@ -243,7 +243,7 @@ public sealed partial class MarketRow : FavoriteRow
 {
     public MarketInfo Market { get; } = null!;
     public EventInfo Event { get; } = null!;
-    public override double RowHeight => H(30);
+    public override double RowHeight => Scaled(30);
     /// <summary>
     /// TreeGuides draws only guide lines for a market row.
     /// </summary>

@@ -412,10 +412,10 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
         // Nothing built off a score — the rows own a LiveScore each — so the scoreline just lands.
         var scores = _catalog.Scores;
         foreach (var card in CardRows.SelectMany(r => r.Cards))
-            card.Live = card.Info.IsLive ? Into(card.Info.Id) : null;
+            card.Live = card.Info.IsLive ? ScoreOf(card.Info.Id) : null;
         foreach (var row in Rows.OfType<EventRow>())
-            row.Live = row.Info.IsLive ? Into(row.Info.Id) : null;
-        LiveScore Into(string id) => scores.TryGetValue(id, out var s) ? s : null;
+            row.Live = row.Info.IsLive ? ScoreOf(row.Info.Id) : null;
+        LiveScore ScoreOf(string id) => scores.TryGetValue(id, out var s) ? s : null;
     }
 
     /// <summary>Whether a market is favourite: by its bare name, whatever the case.</summary>
@@ -465,10 +465,10 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
             // A starred id with no recorded event is never loaded here.
             if (!_settings.FavoriteMarketEvents.TryGetValue(market, out var eventId)) continue;
             if (!events.TryGetValue(eventId, out var ev)) continue;
-            var catalogue = ev.Markets.Any(m => m.Id == market);
+            var listed = ev.Markets.Any(m => m.Id == market);
             // Skipped when the market is already present (migration handles it), when the event's
             // list is complete so a reload cannot add it, or when the event is already queued.
-            if (catalogue || ev.MarketsComplete || toLoad.Contains(eventId)) continue;
+            if (listed || ev.MarketsComplete || toLoad.Contains(eventId)) continue;
             toLoad.Add(eventId);
             if (toLoad.Count == 20) break;      // the rest are loaded on a later change
         }
@@ -497,7 +497,7 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
         // Read once per rebuild, so every row is filtered and labelled against the same day.
         var today = DateTime.Today;
 
-        bool M(EventInfo e)
+        bool MatchesSearch(EventInfo e)
         {
             // A search that is blank after trimming matches everything. Otherwise it matches on
             // the event name, the competition's name or country, or any market name.
@@ -536,7 +536,7 @@ public sealed class NavigatorViewModel : ViewModelBase, IDisposable
         // tab filter
         _tabEvents =
         [
-            .. SortEvents(_catalog.Events.Where(e => M(e) && OnTab(e))
+            .. SortEvents(_catalog.Events.Where(e => MatchesSearch(e) && OnTab(e))
                 .Where(e => e.SportId == _selectedSport && OnDay(e) && (!_liveOnly || e.IsLive)
                                   && (!_favOnly || _favLeagues.Contains(e.CompetitionId)))),
         ];

@@ -70,7 +70,7 @@ public sealed class DemoCatalog : ICatalog, IDisposable
                 new MarketInfo(id + ".cs", id, "Correct Score", 950 + n*40, 0),
             }));
         }
-        void BbTn(string sport, string comp, string name, DateTime start, string mainMarket, string second, bool live = false, string? score = null)
+        void AddTwoMarkets(string sport, string comp, string name, DateTime start, string mainMarket, string second, bool live = false, string? score = null)
         {
             var id = $"e{++n}";
             list.Add(new EventInfo(id, sport, comp, name, start, live, score, new[] {
@@ -82,19 +82,19 @@ public sealed class DemoCatalog : ICatalog, IDisposable
         // Live now
         Add("pt1", "Sporting CP v FC Porto", now.AddMinutes(-52), live: true, score: "1-1");
         Add("rs1", "Crvena Zvezda v Partizan", now.AddMinutes(-23), live: true, score: "0-0");
-        BbTn("tennis", "atp", "Sinner v Alcaraz", now.AddMinutes(-40), "Match Odds", "Set Betting", live: true, score: "6-4 2-3");
+        AddTwoMarkets("tennis", "atp", "Sinner v Alcaraz", now.AddMinutes(-40), "Match Odds", "Set Betting", live: true, score: "6-4 2-3");
         // Starting soon
         Add("pt1", "SL Benfica v SC Braga", today.AddHours(20).AddMinutes(15));
         Add("en1", "Arsenal v Liverpool", today.AddHours(17).AddMinutes(30));
         Add("es1", "Real Madrid v Barcelona", today.AddHours(21));
-        BbTn("basketball", "aba", "Partizan v Zvezda", today.AddHours(19), "Match Odds", "Total Points");
-        BbTn("icehockey", "nhl", "Rangers v Bruins", today.AddHours(23).AddMinutes(30), "Money Line", "Total Goals");
-        BbTn("tennis", "wta", "Sabalenka v Swiatek", today.AddHours(18), "Match Odds", "Set Betting");
+        AddTwoMarkets("basketball", "aba", "Partizan v Zvezda", today.AddHours(19), "Match Odds", "Total Points");
+        AddTwoMarkets("icehockey", "nhl", "Rangers v Bruins", today.AddHours(23).AddMinutes(30), "Money Line", "Total Goals");
+        AddTwoMarkets("tennis", "wta", "Sabalenka v Swiatek", today.AddHours(18), "Match Odds", "Set Betting");
         // Later this week
         Add("en1", "Man City v Chelsea", today.AddDays(1).AddHours(16));
         Add("rs1", "Vojvodina v TSC", today.AddDays(1).AddHours(18));
         Add("es1", "Atlético Madrid v Sevilla", today.AddDays(1).AddHours(20));
-        BbTn("basketball", "nba", "Lakers v Celtics", today.AddDays(1).AddHours(1).AddMinutes(30), "Match Odds", "Handicap");
+        AddTwoMarkets("basketball", "nba", "Lakers v Celtics", today.AddDays(1).AddHours(1).AddMinutes(30), "Match Odds", "Handicap");
 
         // Optional count of extra generated events; a missing, non-numeric or negative value adds
         // none.

@@ -47,8 +47,8 @@ public sealed class LatencySeries(bool heavy = false)
         lock (_points) line = _points.Where(p => DateTime.UtcNow - p.At <= Window).ToArray();
         if (line.Length == 0) return new LatencyStats(null, null, null, null, line);
         var sorted = line.Select(p => p.Ms).OrderBy(x => x).ToArray();
-        double At(double q) => sorted[Math.Clamp((int)Math.Ceiling(q * sorted.Length) - 1, 0, sorted.Length - 1)];
-        return new LatencyStats(line[^1].Ms, At(0.5), At(0.95), sorted[^1], line);
+        double Percentile(double q) => sorted[Math.Clamp((int)Math.Ceiling(q * sorted.Length) - 1, 0, sorted.Length - 1)];
+        return new LatencyStats(line[^1].Ms, Percentile(0.5), Percentile(0.95), sorted[^1], line);
     }
 }
 

@@ -100,12 +100,12 @@ public static class Snapshot
                 }
                 CyraVan.App.Settings.SettingsWindow.ShowSingle(holder);
                 await Task.Delay(1500);
-                var sw = CyraVan.App.Settings.SettingsWindow.Current;
-                if (sw is not null)
+                var settingsWindow = CyraVan.App.Settings.SettingsWindow.Current;
+                if (settingsWindow is not null)
                 {
-                    sw.ShowTab("Ladder");
+                    settingsWindow.ShowTab("Ladder");
                     await Task.Delay(900);
-                    Save(sw, Path.Combine(dir, "settings-ladder.png"));
+                    Save(settingsWindow, Path.Combine(dir, "settings-ladder.png"));
                 }
                 Log.Info("SNAPSHOT", "ladder gravada em " + dir);
                 desktop.Shutdown();
@@ -336,19 +336,19 @@ public static class Snapshot
                     // As abas das definições, para validar o visual.
                     CyraVan.App.Settings.SettingsWindow.ShowSingle(main);
                     await Task.Delay(700);
-                    var sw = CyraVan.App.Settings.SettingsWindow.Current;
-                    if (sw is not null)
+                    var settingsWindow = CyraVan.App.Settings.SettingsWindow.Current;
+                    if (settingsWindow is not null)
                     {
                         // File names are lower-cased, for example "Shortcuts" becomes
                         // settings-shortcuts.png.
                         foreach (var tab in new[] { "Ladder", "Staking", "Shortcuts", "Sounds", "Profiles", "Visual", "Navigator", "General" })
                         {
-                            sw.ShowTab(tab);
+                            settingsWindow.ShowTab(tab);
                             await Task.Delay(450);
-                            Save(sw, Path.Combine(dir, "settings-" + tab.ToLowerInvariant() + ".png"));
+                            Save(settingsWindow, Path.Combine(dir, "settings-" + tab.ToLowerInvariant() + ".png"));
                         }
 
-                        CyraVan.App.Settings.ThemeStudioWindow.ShowSingle(sw);
+                        CyraVan.App.Settings.ThemeStudioWindow.ShowSingle(settingsWindow);
                         await Task.Delay(700);
                         var studio = CyraVan.App.Settings.ThemeStudioWindow.Current;
                         if (studio is not null)

@@ -71,7 +71,7 @@ public partial class LoginWindow : Window
         var factor = Math.Max(1.0, zoom);
         foreach (var (control, (font, width, height)) in _base)
         {
-            if (control is TextBlock tb2) tb2.FontSize = Math.Round(font * zoom, 1);
+            if (control is TextBlock tb) tb.FontSize = Math.Round(font * zoom, 1);
             else if (control is TemplatedControl tc) tc.FontSize = Math.Round(font * zoom, 1);
             // The Logo is sized separately below, and TextBlocks only get their font scaled.
             if (control != Logo && control is not TextBlock)

@@ -241,11 +241,11 @@ public sealed class MmCatalog(MmClient client, Func<TimeSpan>? refreshEvery = nu
         {
             // O que já foi aberto em detalhe mantém os seus mercados: a página
             // da lista traz só os do resumo.
-            foreach ((string key, (EventInfo Event, _)) in _details)
+            foreach ((string key, (EventInfo detailEvent, _)) in _details)
                 if (byId.TryGetValue(key, out EventInfo? inList))
                     byId[key] = inList with
                     {
-                        Markets = Merge(Event.Markets, inList.Markets),
+                        Markets = Merge(detailEvent.Markets, inList.Markets),
                         MarketsComplete = true,   // este evento já foi aberto em detalhe
                     };
 
@@ -382,9 +382,9 @@ public sealed class MmCatalog(MmClient client, Func<TimeSpan>? refreshEvery = nu
             }
         // The competition key is composite, e.g. sportId "1" with no COMPETITION tag gives "1:-".
         // All such events of a sport share one bucket.
-        string probeCompetitionId = sportId + ":" + (competitionId ?? "-");
+        string competitionKey = sportId + ":" + (competitionId ?? "-");
         // The first event seen for a key fixes the competition's name and country.
-        comps.TryAdd(probeCompetitionId, new Competition(probeCompetitionId, sportId, competitionName ?? "—", country ?? "International"));
+        comps.TryAdd(competitionKey, new Competition(competitionKey, sportId, competitionName ?? "—", country ?? "International"));
 
         // An unparseable start falls back to the current UTC time.
         DateTime startTime = DateTime.TryParse(o["start"]?.ToString(), CultureInfo.InvariantCulture,
@@ -392,12 +392,12 @@ public sealed class MmCatalog(MmClient client, Func<TimeSpan>? refreshEvery = nu
         bool inRunning = o["inRunningFlag"]?.GetValue<bool>() ?? false;
 
         var markets = new List<MarketInfo>();
-        if (o["markets"] is JsonObject markets_)
-            foreach ((_, JsonNode? node_) in markets_)
-                if (node_ is JsonObject mo)
+        if (o["markets"] is JsonObject marketNodes)
+            foreach ((_, JsonNode? marketNode) in marketNodes)
+                if (marketNode is JsonObject mo)
                 {
-                    string? ms = mo["status"]?.ToString();
-                    if (ms is "closed" or "settled" or "graded") continue;
+                    string? marketStatus = mo["status"]?.ToString();
+                    if (marketStatus is "closed" or "settled" or "graded") continue;
                     // Only an explicit false hides the market; a missing or non-boolean flag keeps
                     // it.
                     if (mo["activeMarket"] is JsonValue av && av.TryGetValue(out bool active) && !active) continue;
@@ -407,7 +407,7 @@ public sealed class MmCatalog(MmClient client, Func<TimeSpan>? refreshEvery = nu
                     // priority.
                     markets.Add(new MarketInfo(mid, id, mname, Dec(mo["volume"]), Int(mo["sortPriority"], 999)));
                 }
-        return new EventInfo(id, sportId, probeCompetitionId, name, startTime, inRunning, null,
+        return new EventInfo(id, sportId, competitionKey, name, startTime, inRunning, null,
             Sorted(markets), MarketsComplete: false);   // a lista traz só os mercados do resumo
     }
 

@@ -152,10 +152,10 @@ public sealed class MmClient
 
                     // A balance failure never fails the sign-in. The currency from the login body
                     // takes precedence over account/info.
-                    var (balance, currency2) = await TryBalanceAsync().ConfigureAwait(false);
-                    Log.Info("MM", $"entrada OK utilizador={_userId} moeda={currency ?? currency2 ?? "?"} ({sw.ElapsedMilliseconds} ms)");
+                    var (balance, infoCurrency) = await TryBalanceAsync().ConfigureAwait(false);
+                    Log.Info("MM", $"entrada OK utilizador={_userId} moeda={currency ?? infoCurrency ?? "?"} ({sw.ElapsedMilliseconds} ms)");
                     return new SignInResult(SignInOutcome.Success,
-                        new MmSession(this, _userId, login, nome, currency ?? currency2, balance), null);
+                        new MmSession(this, _userId, login, nome, currency ?? infoCurrency, balance), null);
                 }
 
                 // Aceita os dois formatos: texto puro ou JSON-com-aspas.

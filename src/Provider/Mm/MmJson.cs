@@ -92,10 +92,10 @@ public static class MmJson
             EventId = Str(obj["id"]),
             EventName = Str(obj["name"]),
             Name = Str(market["name"]),
-            Status = Str(market["status"]) is { Length: > 0 } ms ? ms : "open",
+            Status = Str(market["status"]) is { Length: > 0 } status ? status : "open",
             // «ao vivo» próprio do mercado; cai para o do evento
-            InPlay = market["inRunningFlag"] is { } f && f.GetValueKind() == System.Text.Json.JsonValueKind.True
-                || obj["inRunningFlag"] is { } f2 && f2.GetValueKind() == System.Text.Json.JsonValueKind.True,
+            InPlay = market["inRunningFlag"] is { } marketFlag && marketFlag.GetValueKind() == System.Text.Json.JsonValueKind.True
+                || obj["inRunningFlag"] is { } eventFlag && eventFlag.GetValueKind() == System.Text.Json.JsonValueKind.True,
             Volume = Dec(market["volume"]),
             InPlayDelayMs = (int)Dec(market["inPlayDelayMs"]),
             Runners = runners,

@@ -89,7 +89,7 @@ public sealed class MmLatencyProbe : IDisposable
         using var ws = new ClientWebSocket();
         ws.Options.Cookies = _client.Cookies;
         ws.Options.SetRequestHeader("Origin", _client.ExchangeOrigin);
-        ws.Options.SetRequestHeader("User-Agent", "BOT/SOFTWARE;CYRAVAN;MATCHBOOK");
+        ws.Options.SetRequestHeader("User-Agent", MmClient.Agent);
 
         Latency.WsState = Loc("a ligar", "conectando", "connecting", "povezivanje");
         try

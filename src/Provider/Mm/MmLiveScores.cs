@@ -97,12 +97,12 @@ public static class MmLiveScores
                 var away = MmJson.Str(score?["away"]?["score"]);
 
                 // Minute 45 with AddedMinute 2 gives total 47, shown as "45+2'".
-                var s = Clock(tl.IsHalfTime, tl.MatchStatus, tl.Minute, tl.Minute + tl.AddedMinute);
+                var clock = Clock(tl.IsHalfTime, tl.MatchStatus, tl.Minute, tl.Minute + tl.AddedMinute);
                 var line = home.Length > 0 && away.Length > 0 ? $"{home}-{away}" : "";
                 // An event with neither score nor clock is not stored, so it stays in the
                 // sportsbook fallback.
-                if (line.Length > 0 || s.Length > 0)
-                    result[MmJson.Str(ev["id"])] = new LiveScore(line, s);
+                if (line.Length > 0 || clock.Length > 0)
+                    result[MmJson.Str(ev["id"])] = new LiveScore(line, clock);
             }
         }
     }

@@ -173,7 +173,7 @@ public sealed class MatchTimeline
     /// </summary>
     private static int? Int(JsonNode? n) => n is not null
         && int.TryParse(n.ToString(), System.Globalization.NumberStyles.Integer,
-                        System.Globalization.CultureInfo.InvariantCulture, out var i) ? i : (int?)null;
+                        System.Globalization.CultureInfo.InvariantCulture, out var i) ? i : null;
 
 }
 

@@ -79,11 +79,11 @@ public sealed class LadderTop : PaintedPart
 
         // Buttons go right to left from 8 px inside the edge. Close sits at width-32 and minimise
         // at width-56.
-        double x2 = width - 8;
+        double buttonX = width - 8;
         foreach (string id in new[] { "close", "min" })
         {
-            x2 -= 24;
-            var r = Hit(id, new Rect(x2, 0, 24, TitleH));
+            buttonX -= 24;
+            var r = Hit(id, new Rect(buttonX, 0, 24, TitleH));
             bool hov = Hover == id;
             Color col = id == "close"
                 ? hov ? Color.FromRgb(231, 75, 75) : c.TitleText
@@ -107,7 +107,7 @@ public sealed class LadderTop : PaintedPart
         var titleFace = Face(look, look.TitleWeight);
         // The title runs from just right of the mark to 6 px short of the minimise button. Below
         // 20 px of room it is not drawn.
-        double titleEnd = x2 - 6, titleStart = markBox.Right + 8;
+        double titleEnd = buttonX - 6, titleStart = markBox.Right + 8;
         if (titleEnd - titleStart > 20)
         {
             // Shows the event name alone when the market name is empty or repeats it, ignoring
@@ -140,8 +140,8 @@ public sealed class LadderTop : PaintedPart
         Round(ctx, cashRect, 6, fill);
         DrawIn(ctx, pill, face, infoSize, cashRect, c.PillText);
 
-        // x3 is the left-side cursor. The traded volume moves it right; the DEMO badge does not.
-        double x3 = cashRect.Right + 10;
+        // leftX is the left-side cursor. The traded volume moves it right; the DEMO badge does not.
+        double leftX = cashRect.Right + 10;
         var b = w.Book;
         // Turnover is fact, not mood — available even with the market suspended.
         if (b != null && b.Volume > 0)
@@ -149,22 +149,22 @@ public sealed class LadderTop : PaintedPart
             string traded = LadderText.Traded(b.Volume, settings);
             // The box spans the full width, so the text never clips here. The cursor advances by
             // the text width plus a 12 px gap.
-            x3 += DrawIn(ctx, traded, face, infoSize,
-                new Rect(x3, infoBox.Y, width, infoBox.Height), c.TitleText, align: -1) + 12;
+            leftX += DrawIn(ctx, traded, face, infoSize,
+                new Rect(leftX, infoBox.Y, width, infoBox.Height), c.TitleText, align: -1) + 12;
         }
         if (!w.IsLive && !w.IsPreview)
         {
             // A visible badge, not an easter egg: demo stakes are imaginary and
             // the flavor must never be mistakable for a real position.
             double bw = Measure("DEMO", face, infoSize) + 12;
-            var tag = new Rect(x3, cashRect.Y, bw, cashRect.Height);
+            var tag = new Rect(leftX, cashRect.Y, bw, cashRect.Height);
             var amber = Color.FromRgb(0xD9, 0x8E, 0x1F);
             Round(ctx, tag, 6, amber);
             DrawIn(ctx, "DEMO", face, infoSize, tag, Colors.White);
         }
 
-        // xr is the right-side cursor, moving left as the arrows are placed.
-        double xr = width - 10;
+        // rightX is the right-side cursor, moving left as the arrows are placed.
+        double rightX = width - 10;
         // Line stepping arrows, greyed where no step is possible.
         if (w.HasLines)
         {
@@ -172,8 +172,8 @@ public sealed class LadderTop : PaintedPart
             // wide with a 2 px step gap, then 6 px before the score box.
             foreach ((string id, int dir) in Enumerable.Reverse(new[] { ("linedown", -1), ("lineup", 1) }))
             {
-                var r = Hit(id, new Rect(xr - 20, infoBox.Y + (infoBox.Height - 20) / 2, 20, 20));
-                xr -= 22;
+                var r = Hit(id, new Rect(rightX - 20, infoBox.Y + (infoBox.Height - 20) / 2, 20, 20));
+                rightX -= 22;
                 // A null target means no step in that direction. The arrow greys out and never
                 // highlights, but its hit region is still registered.
                 bool avail = w.LineStepTarget(dir) != null;
@@ -194,12 +194,12 @@ public sealed class LadderTop : PaintedPart
                 }
                 ctx.DrawGeometry(new SolidColorBrush(tri), null, arrow);
             }
-            xr -= 6;
+            rightX -= 6;
         }
         if (b != null)
         {
             // Spans from the left items to the arrows. Width is floored at 0 when they meet.
-            var scoreBox = new Rect(x3, infoBox.Y, Math.Max(0, xr - x3), infoBox.Height);
+            var scoreBox = new Rect(leftX, infoBox.Y, Math.Max(0, rightX - leftX), infoBox.Height);
             // The live score on an open market: the clock, then the score at the right.
             if (b.IsOpen && Owner?.Score is { } live && (live.Score.Length > 0 || live.Clock.Length > 0))
             {
